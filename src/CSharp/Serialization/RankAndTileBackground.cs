@@ -1,0 +1,11 @@
+using System;
+
+namespace Serialization
+{
+    [Serializable]
+    public class RankAndTileBackground
+    {
+        public string Rank { get; set; }
+        public string Tile { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Serialization
+{
+    public class Identification
+    {
+        public string UniqueID { get; set; }
+
+        public bool IsDemoActivated { get; set; }
+
+        public bool IsLicenseKeyReleaseButtonEnabled { get { return !IsDemoActivated; } }
+
+    }
+}
