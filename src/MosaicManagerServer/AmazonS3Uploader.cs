@@ -1,5 +1,6 @@
 using Amazon;
 using Amazon.S3;
+using Amazon.Runtime;
 using Amazon.S3.Model;
 using System;
 using System.IO;

@@ -33,8 +33,8 @@ namespace MosaicManagerServer
                 int column = thatMosaicPartColumnRow.column;
                 int row = thatMosaicPartColumnRow.row;
                 MagickImage background = new MagickImage(BackgroundPath);
-                Width = background.Width / SendResponse.TheEvent.Columns;
-                Height = background.Height / SendResponse.TheEvent.Rows;
+                Width = (int)background.Width / SendResponse.TheEvent.Columns;
+                Height = (int)background.Height / SendResponse.TheEvent.Rows;
                 if (CoverTilePath.Equals(string.Empty))
                 {
                     CleanPartOfBackground = extractPart(background, column * Width, row * Height, Width, Height);
@@ -49,7 +49,7 @@ namespace MosaicManagerServer
 
         public static MagickImage extractPart(MagickImage background, int X, int Y, int cropWidth, int cropHeight)
         {
-            MagickGeometry croppedGeometry = new MagickGeometry(X, Y, cropWidth, cropHeight);
+            MagickGeometry croppedGeometry = new MagickGeometry(X, Y, (uint)cropWidth, (uint)cropHeight);
             MagickImage croppedImage = new MagickImage(background);
             croppedImage.Crop(croppedGeometry);
             return croppedImage;
@@ -93,8 +93,8 @@ namespace MosaicManagerServer
                                 {
                                     Console.WriteLine("Le fichier que l'on traite est : " + fi.Name);
                                     MagickImage digitalImage = new MagickImage(fi.FullName);
-                                    int width = digitalImage.Width / SendResponse.TheEvent.Columns;
-                                    int height = digitalImage.Height / SendResponse.TheEvent.Rows;
+                                    int width = (int)digitalImage.Width / SendResponse.TheEvent.Columns;
+                                    int height = (int)digitalImage.Height / SendResponse.TheEvent.Rows;
                                     CleanPartOfBackground = FilteredImage.ResizeImage(CleanPartOfBackground, width, height);
                                     digitalImage.Composite(CleanPartOfBackground, column * width, row * height);
                                     string fileName = fi.FullName.Replace(endOfName, (nameInt-1).ToString() + ".jpg");

@@ -36,7 +36,7 @@ namespace MosaicManagerServer
     #region EXTRACT THE CORRECT PART OF THE IMAGE 
         public static MagickImage extractPart(int X, int Y, int cropWidth, int cropHeight)
         {
-            MagickGeometry geom = new MagickGeometry(X, Y, cropWidth, cropHeight);
+            MagickGeometry geom = new MagickGeometry(X, Y, (uint)cropWidth, (uint)cropHeight);
             MagickImage res = new MagickImage(Watcher.Overlay);
             res.Crop(geom);
             return res;
@@ -45,7 +45,7 @@ namespace MosaicManagerServer
 
     public static MagickImage writeText(MagickImage imageOnWhichWeWrite, string s)
         {
-            int LargeurTexte = imageOnWhichWeWrite.Width;
+            int LargeurTexte = (int)imageOnWhichWeWrite.Width;
             int Percentage = 10;
             if(SendResponse.TileOptions != null)
             {
@@ -59,7 +59,7 @@ namespace MosaicManagerServer
             }
 
             Console.WriteLine(String.Format("Taille de l'image {0}x{1} - Taille de l'incrustation {2}x{3}", imageOnWhichWeWrite.Width, imageOnWhichWeWrite.Height, LargeurTexte, HauteurTexte));
-            using (MagickImage texte = new MagickImage(MagickColors.Transparent, LargeurTexte, HauteurTexte))
+            using (MagickImage texte = new MagickImage(MagickColors.Transparent, (uint)LargeurTexte, (uint)HauteurTexte))
             {
                 MagickReadSettings settings = new MagickReadSettings()
                 {
@@ -69,8 +69,8 @@ namespace MosaicManagerServer
                     FontStyle = FontStyleType.Normal,
                     StrokeColor = MagickColors.Black,
                     StrokeWidth = StrokeWidth,
-                    Width = LargeurTexte,
-                    Height = HauteurTexte,
+                    Width = (uint)LargeurTexte,
+                    Height = (uint)HauteurTexte,
                     StrokeAntiAlias = true,
                     TextAntiAlias = true,
 
@@ -92,22 +92,22 @@ namespace MosaicManagerServer
                     switch (SendResponse.TileOptions.Localization)
                     {
                         case "TopLeft":
-                            imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte + 4, 0, CompositeOperator.SrcOver);
+                            imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte + 4, 0, CompositeOperator.SrcOver);
                             break;
                         case "TopRight":
-                            imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte - 4, 0, CompositeOperator.SrcOver);
+                            imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte - 4, 0, CompositeOperator.SrcOver);
                             break;
                         case "BottomLeft":
-                            imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte + 4, imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
+                            imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte + 4, (int)imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
                             break;
                         case "BottomRight":
-                            imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte - 4, imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
+                            imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte - 4, (int)imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
                             break;
                     }
                 }
                 else
                 {
-                    imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte + 4, imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
+                    imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte + 4, (int)imageOnWhichWeWrite.Height - HauteurTexte, CompositeOperator.SrcOver);
                 }
             }
             return imageOnWhichWeWrite;
@@ -115,7 +115,7 @@ namespace MosaicManagerServer
 
         public static MagickImage writeDemoText(MagickImage imageOnWhichWeWrite)
         {
-            int LargeurTexte = imageOnWhichWeWrite.Width;
+            int LargeurTexte = (int)imageOnWhichWeWrite.Width;
             int HauteurTexte = (int)(imageOnWhichWeWrite.Height*0.4);
             double StrokeWidth = 2;
             if (HauteurTexte <= 10)
@@ -124,7 +124,7 @@ namespace MosaicManagerServer
             }
             Console.WriteLine(String.Format("Taille de l'image {0}x{1} - Taille de DEMO {2}x{3}", imageOnWhichWeWrite.Width, imageOnWhichWeWrite.Height, LargeurTexte, HauteurTexte));
 
-            using (MagickImage texte = new MagickImage(MagickColors.Transparent, LargeurTexte, HauteurTexte))
+            using (MagickImage texte = new MagickImage(MagickColors.Transparent, (uint)LargeurTexte, (uint)HauteurTexte))
             {
                 MagickReadSettings settings = new MagickReadSettings()
                 {
@@ -134,8 +134,8 @@ namespace MosaicManagerServer
                     FontStyle = FontStyleType.Normal,
                     StrokeColor = MagickColors.Black,
                     StrokeWidth = StrokeWidth,
-                    Width = LargeurTexte,
-                    Height = HauteurTexte,
+                    Width = (uint)LargeurTexte,
+                    Height = (uint)HauteurTexte,
                     StrokeAntiAlias = true,
                     TextAntiAlias = true
                 };
@@ -144,7 +144,7 @@ namespace MosaicManagerServer
                 texte.Read("label:DEMO", settings);
                 texte.HasAlpha = true;
                 texte.Format = MagickFormat.Png32;
-                imageOnWhichWeWrite.Composite(texte, imageOnWhichWeWrite.Width - LargeurTexte, (imageOnWhichWeWrite.Height - HauteurTexte) / 2, CompositeOperator.SrcOver);
+                imageOnWhichWeWrite.Composite(texte, (int)imageOnWhichWeWrite.Width - LargeurTexte, ((int)imageOnWhichWeWrite.Height - HauteurTexte) / 2, CompositeOperator.SrcOver);
             }
                 
             return imageOnWhichWeWrite;
@@ -166,17 +166,17 @@ namespace MosaicManagerServer
                         MagickGeometry geometry = new MagickGeometry(10, 10, size.Width, size.Height);
                         return geometry;
                     case "TopRight":
-                        MagickGeometry geometry1 = new MagickGeometry(imageOnWhichWeWrite.Width - size.Width - 10, 10, size.Width, size.Height);
+                        MagickGeometry geometry1 = new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, 10, size.Width, size.Height);
                         return geometry1;
                     case "BottomRight":
-                        MagickGeometry geometry2 = new MagickGeometry(imageOnWhichWeWrite.Width - size.Width - 10, imageOnWhichWeWrite.Height - size.Height - 10, size.Width, size.Height);
+                        MagickGeometry geometry2 = new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
                         return geometry2;
                     case "BottomLeft":
-                        MagickGeometry geometry3 = new MagickGeometry(10, imageOnWhichWeWrite.Height - size.Height - 10, size.Width, size.Height);
+                        MagickGeometry geometry3 = new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
                         return geometry3;
                 }
             }
-            MagickGeometry geometry_ = new MagickGeometry(10, imageOnWhichWeWrite.Height - size.Height - 10, size.Width, size.Height);
+            MagickGeometry geometry_ = new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
             return geometry_;
         }
         public static MagickGeometry getMiddleContainer(MagickImage imageOnWhichWeWrite, MagickGeometry size)
@@ -233,7 +233,7 @@ namespace MosaicManagerServer
                 CroppedOverlay = extractPart(ImageProcessing.Column * SendResponse.Width, ImageProcessing.Row * SendResponse.Height, SendResponse.Width, SendResponse.Height);
 
                 /* saving trace for Cleaning Background */
-                MagickImage bigBackGroundAllReadyAdjustedToWithAndHeight = FilteredImage.MakeImageHomotheticWithoutChangingItsGlobalSize(new MagickImage(bigBackground), CroppedOverlay.Width, CroppedOverlay.Height);
+                MagickImage bigBackGroundAllReadyAdjustedToWithAndHeight = FilteredImage.MakeImageHomotheticWithoutChangingItsGlobalSize(new MagickImage(bigBackground), (int)CroppedOverlay.Width, (int)CroppedOverlay.Height);
                 string pathWhereToSaveTemporary = System.IO.Path.Combine(Path.GetDirectoryName(ImageToProcessPath), Constants.croppedDirectory, Path.GetFileName(ImageToProcessPath));
                 if (!System.IO.Directory.Exists(Path.GetDirectoryName(pathWhereToSaveTemporary)))
                 {
@@ -243,10 +243,10 @@ namespace MosaicManagerServer
                 bigBackGroundAllReadyAdjustedToWithAndHeight.Dispose();
 
                 ImageToProcess = new MagickImage(bigBackground);
-                ImageToProcess = FilteredImage.ResizeImage(ImageToProcess, CroppedOverlay.Width, CroppedOverlay.Height);
+                ImageToProcess = FilteredImage.ResizeImage(ImageToProcess, (int)CroppedOverlay.Width, (int)CroppedOverlay.Height);
                 MagickImage temporary = new MagickImage(ImageToProcess);
                 MagickImage mask = new MagickImage(ImageToProcess);
-                CroppedOverlay = FilteredImage.ResizeImage(CroppedOverlay, ImageToProcess.Width, ImageToProcess.Height);
+                CroppedOverlay = FilteredImage.ResizeImage(CroppedOverlay, (int)ImageToProcess.Width, (int)ImageToProcess.Height);
                 mask.Composite(CroppedOverlay, CompositeOperator.HardLight);
                 ImageToProcess = FilteredImage.superposeMasqueTransparentPNGSansTransparence(ImageToProcess, mask, ImageProcessing.Parameter1);
                 CroppedOverlay = FilteredImage.superposeMasqueTransparentPNGAvecTransparence(ImageToProcess, CroppedOverlay, temporary, ImageProcessing.Parameter2);
@@ -350,13 +350,13 @@ namespace MosaicManagerServer
                 MagickImage background = new MagickImage(backgroundPathToWorkWith, MagickFormat.Jpeg);
                 background.ColorSpace = ColorSpace.sRGB;
                 
-                int pieceWidth = background.Width / (SendResponse.TheEvent.Columns);
-                int pieceHeight = background.Height / (SendResponse.TheEvent.Rows);
+                int pieceWidth = (int)background.Width / (SendResponse.TheEvent.Columns);
+                int pieceHeight = (int)background.Height / (SendResponse.TheEvent.Rows);
                 bool proportionIsNOTTheCorrectOneInTheBackground = false;
                 if (SendResponse.LongRun)
                 {
-                    pieceWidth = background.Width / (SendResponse.TheEvent.Columns  + SendResponse.IncreaseStep);
-                    pieceHeight = background.Height / (SendResponse.TheEvent.Rows  + SendResponse.IncreaseStep);
+                    pieceWidth = (int)background.Width / (SendResponse.TheEvent.Columns  + SendResponse.IncreaseStep);
+                    pieceHeight = (int)background.Height / (SendResponse.TheEvent.Rows  + SendResponse.IncreaseStep);
                     if (((background.Width % (SendResponse.TheEvent.Columns + SendResponse.IncreaseStep)) != 0) || ((background.Height % (SendResponse.TheEvent.Rows + SendResponse.IncreaseStep)) != 0))
                     {
                         proportionIsNOTTheCorrectOneInTheBackground = true;
@@ -364,7 +364,7 @@ namespace MosaicManagerServer
                 }
                 if (proportionIsNOTTheCorrectOneInTheBackground)
                 {
-                    createCorrectTileForBackground(pieceWidth, pieceHeight, ref ImageToBeTreated, Row, Column, background.Width, background.Height, ref croppedOverlay);
+                    createCorrectTileForBackground(pieceWidth, pieceHeight, ref ImageToBeTreated, Row, Column, (int)background.Width, (int)background.Height, ref croppedOverlay);
                 }
                 else
                 {
@@ -377,7 +377,7 @@ namespace MosaicManagerServer
                 background.Write(pathWhereToSaveTheBackground, MagickFormat.Jpg);
                 if (SendResponse.TheEvent.IsItLongRun)
                 {
-                    JSONForSocialVideo.createJSonOnDisk(suffix, Column + 1, Row + 1, SendResponse.ID.UniqueID, SendResponse.TheEvent.Name, pieceWidth, pieceHeight, background.Width, background.Height);
+                    JSONForSocialVideo.createJSonOnDisk(suffix, Column + 1, Row + 1, SendResponse.ID.UniqueID, SendResponse.TheEvent.Name, pieceWidth, pieceHeight, (int)background.Width, (int)background.Height);
                 }
                 if (SendResponse.TheEvent.MustUpload)
                 {
@@ -389,7 +389,7 @@ namespace MosaicManagerServer
 
         public static MagickImage extractPart(MagickImage background, int X, int Y, int cropWidth, int cropHeight)
         {
-            MagickGeometry geom = new MagickGeometry(X, Y, cropWidth, cropHeight);
+            MagickGeometry geom = new MagickGeometry(X, Y, (uint)cropWidth, (uint)cropHeight);
             MagickImage res = new MagickImage(background);
             res.Crop(geom);
             return res;

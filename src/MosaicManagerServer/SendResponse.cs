@@ -1,4 +1,5 @@
 using ImageMagick;
+using ImageMagick.Drawing;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -1593,8 +1594,8 @@ namespace MosaicManagerServer
 
                 var res2 = new MagickReadSettings
                 {
-                    Width = dashboardWidth,
-                    Height = dashboardHeight,
+                    Width = (uint)dashboardWidth,
+                    Height = (uint)dashboardHeight,
                     Density = new ImageMagick.Density(72)
                 };
 
@@ -1858,7 +1859,7 @@ namespace MosaicManagerServer
 
                                 }
 
-                                image.Scale(width, height);
+                                image.Scale((uint)width, (uint)height);
 
                                 image.Write(Path.Combine(overlaysDirectory, string.Format("Overlay{0}.jpg", i)));
                                 File.WriteAllText(Path.Combine(AppLocalFolderPath, string.Format("{0}_Overlay{1}.txt", eventName, i)), string.Empty);
@@ -1917,7 +1918,7 @@ namespace MosaicManagerServer
 
                                 }
 
-                                image.Scale(width, height);
+                                image.Scale((uint)width, (uint)height);
 
                                 image.Write(Path.Combine(backgroundsDirectory, string.Format("Background{0}.jpg", i)));
                                 File.WriteAllText(Path.Combine(AppLocalFolderPath, string.Format("{0}_Background{1}.txt", eventName, i)), string.Empty);
@@ -2569,18 +2570,18 @@ namespace MosaicManagerServer
                                 {
                                     var m = new MagickImage(files[0].FullName);
 
-                                    m.AnimationDelay = milisecondsBetweenFrame;
+                                    m.AnimationDelay = (uint)milisecondsBetweenFrame;
 
                                     coll.Add(m);
 
                                     foreach (FileInfo f in files)
                                     {
                                         m = new MagickImage(f.FullName);
-                                        m.AnimationDelay = milisecondsBetweenFrame;
+                                        m.AnimationDelay = (uint)milisecondsBetweenFrame;
                                         coll.Add(m);
                                     }
                                     m = new MagickImage(files.Last().FullName);
-                                    m.AnimationDelay = milisecondsBetweenFrame;
+                                    m.AnimationDelay = (uint)milisecondsBetweenFrame;
                                     coll.Add(m);
 
 
@@ -2643,8 +2644,8 @@ namespace MosaicManagerServer
                                 if (files.Length > 0)
                                 {
                                     MagickImage m = new MagickImage(files[0].FullName);
-                                    var width = m.Width;
-                                    var height = m.Height;
+                                    var width = (int)m.Width;
+                                    var height = (int)m.Height;
 
                                     if (width % 2 != 0 && height % 2 != 0)
                                     {
@@ -3780,8 +3781,8 @@ namespace MosaicManagerServer
                 else
                 {
                     MagickImage image = new MagickImage(Path.Combine(Path.GetDirectoryName(TheEvent.Background), Constants.backgroundForDigitals));
-                    var width = image.Width / TheEvent.Columns;
-                    var height = image.Height / TheEvent.Rows;
+                    var width = (int)image.Width / TheEvent.Columns;
+                    var height = (int)image.Height / TheEvent.Rows;
                     data = new GenericAnswer<Object>
                     {
                         Status = "success",
@@ -3789,8 +3790,8 @@ namespace MosaicManagerServer
                         {
                             TileWidth = width,
                             TileHeight = height,
-                            DigitalBackgroundHeight = image.Height,
-                            DigitalBackgroundWidth = image.Width
+                            DigitalBackgroundHeight = (int)image.Height,
+                            DigitalBackgroundWidth = (int)image.Width
                         }
                     };
 
@@ -4288,8 +4289,8 @@ namespace MosaicManagerServer
                                     {
                                         overlaySize = TheEvent.whatMustTheOverlaySizeBe;
                                     }
-                                    var width = image.Width;
-                                    var height = image.Height;
+                                    var width = (int)image.Width;
+                                    var height = (int)image.Height;
                                     image.Dispose();
 
                                     if (overlaySize.Item1 != -1 || overlaySize.Item2 != -1)
@@ -5141,8 +5142,8 @@ namespace MosaicManagerServer
                 if (TheEvent != null)
                 {
                     MagickImage image = new MagickImage(TheEvent.Overlay);
-                    Width = image.Width / TheEvent.Columns;
-                    Height = image.Height / TheEvent.Rows;
+                    Width = (int)image.Width / TheEvent.Columns;
+                    Height = (int)image.Height / TheEvent.Rows;
                     Console.WriteLine("Watching folder:" + TheEvent.Folder);               
                     Console.WriteLine("Image = " + image.Width.ToString() + " " + image.Height.ToString());
                     if (Watcher != null && Watcher.OnPause && Watcher.TilesPath.Equals(TheEvent.WhereToSaveMosaic) && Watcher.Path.Equals(TheEvent.Folder))
@@ -5161,8 +5162,8 @@ namespace MosaicManagerServer
                         else
                         {
                             Watcher.setIncreaseStepRight();
-                            Width = image.Width / (TheEvent.Columns + IncreaseStep);
-                            Height = image.Height / (TheEvent.Rows + IncreaseStep);
+                            Width = (int)image.Width / (TheEvent.Columns + IncreaseStep);
+                            Height = (int)image.Height / (TheEvent.Rows + IncreaseStep);
                         }
 
                         Watcher.restartWatching();
@@ -5172,8 +5173,8 @@ namespace MosaicManagerServer
                         Watcher = new FolderWatcher(TheEvent.Folder, TheEvent.WhereToSaveMosaic, TheEvent.Parameter1, TheEvent.Parameter2, TheEvent.Overlay);
                         if (LongRun)
                         {
-                            Width = image.Width / (TheEvent.Columns + IncreaseStep);
-                            Height = image.Height / (TheEvent.Rows + IncreaseStep);
+                            Width = (int)image.Width / (TheEvent.Columns + IncreaseStep);
+                            Height = (int)image.Height / (TheEvent.Rows + IncreaseStep);
                         }
 
 

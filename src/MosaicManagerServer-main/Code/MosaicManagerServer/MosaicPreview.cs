@@ -159,8 +159,8 @@ namespace MosaicManagerServer
             int targetSize = (1920 / Columns) * Columns;
 
             MagickImage OverlayImage = new MagickImage(PathToOverlay);
-            int Width = OverlayImage.Width;
-            int Height = OverlayImage.Height;
+            int Width = (int)OverlayImage.Width;
+            int Height = (int)OverlayImage.Height;
 
             int newWidth = targetSize;
             int newHeight = (int)(targetSize * Height * 1.0 / Width);
@@ -234,7 +234,7 @@ namespace MosaicManagerServer
         /// <param name="pieceHeight">La hauteur de la pièce en cours.</param>
         private void createAndAddOneIgnoredTile(ref MagickImage White, int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(MagickColors.Black, pieceWidth, pieceHeight);
+            MagickImage PhotoPath = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
             White.Composite(PhotoPath, column * pieceWidth, row * pieceHeight, CompositeOperator.Replace);
 
             PhotoPath.Dispose();
@@ -249,11 +249,11 @@ namespace MosaicManagerServer
             {
                 MagickImage WhiteBase = new MagickImage(Path.Combine(Folder, Overlay));
 
-                int BackgroundWidth = WhiteBase.Width;
-                int BackgroundHeight = WhiteBase.Height;
+                int BackgroundWidth = (int)WhiteBase.Width;
+                int BackgroundHeight = (int)WhiteBase.Height;
                 WhiteBase.Dispose();
 
-                MagickImage White = new MagickImage(MagickColors.Black, BackgroundWidth, BackgroundHeight);
+                MagickImage White = new MagickImage(MagickColors.Black, (uint)BackgroundWidth, (uint)BackgroundHeight);
 
                 int pieceWidth = BackgroundWidth / Columns;
                 int pieceHeight = BackgroundHeight / Rows;

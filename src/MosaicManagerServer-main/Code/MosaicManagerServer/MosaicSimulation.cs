@@ -145,8 +145,8 @@ namespace MosaicManagerServer
         {
             MagickImage OverlayCopy = new MagickImage(Simulation);
 
-            MagickGeometry cropRectangle = new MagickGeometry(X, Y, cropWidth, cropHeight);
-            OverlayCopy.RePage();
+            MagickGeometry cropRectangle = new MagickGeometry(X, Y, (uint)cropWidth, (uint)cropHeight);
+            OverlayCopy.ResetPage();
             OverlayCopy.Crop(cropRectangle);
             return OverlayCopy;
         }
@@ -172,8 +172,8 @@ namespace MosaicManagerServer
         /// <returns>Le chemin d'accès à la prévisualisation.</returns>
         public string createSimulation()
         {
-            int pieceWidth = Simulation.Width / Columns;
-            int pieceHeight = Simulation.Height / Rows;
+            int pieceWidth = (int)Simulation.Width / Columns;
+            int pieceHeight = (int)Simulation.Height / Rows;
 
             if (Directory.Exists(Folder))
             {
@@ -230,14 +230,14 @@ namespace MosaicManagerServer
             if (Base == null)
             {
                 var image = new MagickImage(SendResponse.TheEvent.Background);
-                pieceWidth = image.Width / Columns;
-                pieceHeight = image.Height / Rows;
+                pieceWidth = (int)image.Width / Columns;
+                pieceHeight = (int)image.Height / Rows;
                 image.Dispose();
             }
             else
             {
-                pieceWidth = Base.Width / Columns;
-                pieceHeight = Base.Height / Rows;
+                pieceWidth = (int)Base.Width / Columns;
+                pieceHeight = (int)Base.Height / Rows;
             }
             if (Directory.Exists(Folder))
             {
@@ -295,14 +295,14 @@ namespace MosaicManagerServer
             if (Base == null)
             {
                 var image = new MagickImage(SendResponse.TheEvent.Background);
-                pieceWidth = image.Width / Columns;
-                pieceHeight = image.Height / Rows;
+                pieceWidth = (int)image.Width / Columns;
+                pieceHeight = (int)image.Height / Rows;
                 image.Dispose();
             }
             else
             {
-                pieceWidth = Base.Width / Columns;
-                pieceHeight = Base.Height / Rows;
+                pieceWidth = (int)Base.Width / Columns;
+                pieceHeight = (int)Base.Height / Rows;
             }
 
             ensureInside(Constants.mosaicDirectory, Path.Combine(Constants.mosaicDirectory, SendResponse.TheEvent.Name));
@@ -469,7 +469,7 @@ namespace MosaicManagerServer
         /// <param name="pieceHeight">La hauteur de la tuile.</param>
         private void createAndAddOneIgnoredTile(int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(MagickColors.Black, pieceWidth, pieceHeight);
+            MagickImage PhotoPath = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
             addAPiece(PhotoPath, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
 
             PhotoPath.Dispose();

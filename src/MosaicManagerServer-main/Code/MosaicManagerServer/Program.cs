@@ -121,7 +121,7 @@ namespace MosaicManagerServer
             {
 				ajoutePermission(installPath);
 				Console.WriteLine("Je suis en admin.");
-				urls = new[] { "http://localhost:8093/", "http://127.0.0.1:8093/","http://+:8093/" };
+				urls = new[] { "http://+:8093/" };
 			}
 			else {
 				 urls = new[] { "http://localhost:8093/", "http://127.0.0.1:8093/"};

@@ -517,10 +517,10 @@ namespace MosaicManagerServer
 
         public static MagickImage MakeImageHomotheticWithoutChangingItsGlobalSize(MagickImage image, int width, int height)
         {
-            int x = 0, y = 0, w = image.Width, h = image.Height;
+            int x = 0, y = 0, w = (int)image.Width, h = (int)image.Height;
             Homothetic(width, height, ref x, ref y, ref w, ref h);
-            MagickGeometry magickGeometry = new MagickGeometry(x, y, w, h);
-            MagickImage img2 = new MagickImage(MagickColors.Transparent, w, h);
+            MagickGeometry magickGeometry = new MagickGeometry(x, y, (uint)w, (uint)h);
+            MagickImage img2 = new MagickImage(MagickColors.Transparent, (uint)w, (uint)h);
             image.Crop(magickGeometry);
             img2.Composite(image, CompositeOperator.Copy);
             return img2;
@@ -604,20 +604,20 @@ namespace MosaicManagerServer
             if (image.Width == width && image.Height == height)
                 return image;
 
-            int x = 0, y = 0, w = image.Width, h = image.Height;
+            int x = 0, y = 0, w = (int)image.Width, h = (int)image.Height;
             Homothetic(width, height, ref x, ref y, ref w, ref h);
 
             MagickGeometry geometry = new MagickGeometry
             {
                 X = x,
                 Y = y,
-                Width = w,
-                Height = h
+                Width = (uint)w,
+                Height = (uint)h
             };
 
-            image.RePage();
+            image.ResetPage();
             image.Crop(geometry);
-            image.Resize(width, height);
+            image.Resize((uint)width, (uint)height);
             return image;
         }
 

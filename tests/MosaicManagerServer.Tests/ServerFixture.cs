@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using MosaicManagerServer;
+using Xunit;
+
+namespace MosaicManagerServer.Tests
+{
+    /// <summary>
+    /// The real server, as Program.Main joins it, on a loopback port of its own.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public const string Prefix = "http://127.0.0.1:18093/";
+        private readonly MosaicEventServer server;
+        public HttpClient Client { get; } = new HttpClient { BaseAddress = new Uri(Prefix), Timeout = TimeSpan.FromMinutes(3) };
+
+        public ServerFixture()
+        {
+            server = new MosaicEventServer(SendResponse.sendResponse, Prefix);
+            server.Run();
+        }
+
+        public string Get(string segment) => Client.GetStringAsync(segment).Result;
+
+        /// <summary>POST a body a=v1&amp;b=v2..., each value URL-encoded, as the app does.</summary>
+        public string Post(string segment, params string[] values)
+        {
+            var body = string.Join("&", values.Select((v, i) => (char)('a' + i) + "=" + WebUtility.UrlEncode(v)));
+            var content = new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
+            return Client.PostAsync(segment, content).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            Client.Dispose();
+        }
+    }
+
+    [CollectionDefinition("server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture> { }
+}
