@@ -3,24 +3,30 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using MosaicManagerServer;
 using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
     /// <summary>
-    /// The real server, as Program.Main joins it, on a loopback port of its own.
+    /// The real server, as Program.Main joins it, on a free loopback port of its own.
     /// </summary>
     public class ServerFixture : IDisposable
     {
-        public const string Prefix = "http://127.0.0.1:18093/";
+        public string Prefix { get; }
         private readonly MosaicEventServer server;
-        public HttpClient Client { get; } = new HttpClient { BaseAddress = new Uri(Prefix), Timeout = TimeSpan.FromMinutes(3) };
+        public HttpClient Client { get; }
 
         public ServerFixture()
         {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
             server = new MosaicEventServer(SendResponse.sendResponse, Prefix);
             server.Run();
+            Client = new HttpClient { BaseAddress = new Uri(Prefix), Timeout = TimeSpan.FromMinutes(3) };
         }
 
         public string Get(string segment) => Client.GetStringAsync(segment).Result;
