@@ -3935,7 +3935,7 @@ namespace MosaicManagerServer
 
         public static bool IsCmyk(MagickImage image)
         {
-            return image.Format.Equals(MagickFormat.Cmyk);
+            return image.ColorSpace.Equals(ColorSpace.CMYK);
         }
 
 
