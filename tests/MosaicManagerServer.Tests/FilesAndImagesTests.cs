@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using ImageMagick;
+using Xunit;
+
+namespace MosaicManagerServer.Tests
+{
+    /// <summary>File getters, image information and file serving (jobs 16 to 18), through the running server.</summary>
+    [Collection("server")]
+    public class FilesAndImagesTests : IDisposable
+    {
+        private readonly ServerFixture server;
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mm-files-" + Guid.NewGuid().ToString("N"));
+
+        public FilesAndImagesTests(ServerFixture server)
+        {
+            this.server = server;
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        private string Picture(string name, MagickFormat format, ColorSpace colorSpace = ColorSpace.sRGB)
+        {
+            var path = Path.Combine(folder, name);
+            using (var image = new MagickImage(MagickColors.Red, 40, 30))
+            {
+                image.ColorSpace = colorSpace;
+                image.Format = format;
+                image.Write(path);
+            }
+            return path;
+        }
+
+        [Fact]
+        public void FileGetterCopiesNewJpgsUntilStopped()
+        {
+            var from = Directory.CreateDirectory(Path.Combine(folder, "from")).FullName;
+            var to = Directory.CreateDirectory(Path.Combine(folder, "to")).FullName;
+            var jpg = Picture("a.jpg", MagickFormat.Jpeg);
+            File.Copy(jpg, Path.Combine(to, "a.jpg"));
+            try
+            {
+                Assert.Equal("done", server.Post("launchFileGetter/", from, to));
+                File.Copy(Picture("b.png", MagickFormat.Png), Path.Combine(from, "b.png"));
+                File.Copy(jpg, Path.Combine(from, "a.jpg"));
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(to, "ax.jpg")); i++) Thread.Sleep(100);
+                Assert.Equal(File.ReadAllBytes(jpg), File.ReadAllBytes(Path.Combine(to, "ax.jpg")));
+            }
+            finally
+            {
+                Assert.Equal("done", server.Get("stopAllGetters/"));
+            }
+            File.Copy(jpg, Path.Combine(from, "c.jpg"));
+            Thread.Sleep(1000);
+            var copied = Array.ConvertAll(Directory.GetFiles(to), Path.GetFileName);
+            Array.Sort(copied);
+            Assert.Equal(new[] { "a.jpg", "ax.jpg" }, copied);
+        }
+
+        [Fact]
+        public void ImageInformationAnswers()
+        {
+            var rgb = Picture("rgb.jpg", MagickFormat.Jpeg);
+            var cmyk = Picture("cmyk.jpg", MagickFormat.Jpeg, ColorSpace.CMYK);
+            Assert.Equal("40x30", server.Post("size/", rgb));
+            Assert.Equal("path null or empty", server.Post("size/", Path.Combine(folder, "none.jpg")));
+            Assert.Equal("no", server.Post("is16000x16000/", rgb));
+            Assert.Equal("yes", server.Post("isRgbJpg/", rgb));
+            Assert.Equal("no", server.Post("isRgbJpg/", cmyk));
+
+            // readExif/ reads this fixed Windows path: under Mono, a file of that name in the working folder.
+            var exifFile = Path.Combine(Directory.GetCurrentDirectory(), @"C:\Users\Draderio\Desktop\SRC\GGI_0001.jpg");
+            using (var image = new MagickImage(rgb))
+            {
+                var exif = new ExifProfile();
+                exif.SetValue(ExifTag.Make, "TestCam");
+                image.SetProfile(exif);
+                File.WriteAllBytes(exifFile, image.ToByteArray());
+            }
+            try
+            {
+                Assert.Contains("Exif IFD0 - Make = TestCam", server.Get("readExif/"));
+            }
+            finally
+            {
+                File.Delete(exifFile);
+            }
+        }
+
+        [Fact]
+        public async Task FilesAreServed()
+        {
+            var jpg = Picture("a.jpg", MagickFormat.Jpeg);
+            var png = Picture("b.png", MagickFormat.Png);
+            var page = Path.Combine(folder, "p.html");
+            File.WriteAllText(page, "<html>p</html>");
+            foreach (var (path, type) in new[] { (jpg, "image/jpeg"), (png, "image/png"), (page, "text/html") })
+            {
+                var answer = await server.Client.GetAsync((type == "text/html" ? "html/" : "image/") + Uri.EscapeDataString(path));
+                Assert.Equal(type, answer.Content.Headers.ContentType.MediaType);
+                Assert.Equal(File.ReadAllBytes(path), await answer.Content.ReadAsByteArrayAsync());
+            }
+
+            // The slide show page goes to the Desktop folder: keep what was there.
+            var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            var index = Path.Combine(desktop, "index.html");
+            var madeDesktop = !Directory.Exists(desktop);
+            var before = File.Exists(index) ? File.ReadAllBytes(index) : null;
+            Directory.CreateDirectory(desktop);
+            try
+            {
+                Assert.Equal(index, server.Get("copyHtmlLocalSlideShowOnDesktop/"));
+                Assert.Contains("getLastBackground/", File.ReadAllText(index));
+            }
+            finally
+            {
+                if (before != null) File.WriteAllBytes(index, before);
+                else File.Delete(index);
+                if (madeDesktop) Directory.Delete(desktop);
+            }
+        }
+    }
+}
