@@ -314,7 +314,7 @@ namespace MosaicManagerServer
             Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, InversedPhoto, Parameter1);
             OverlayImage = FilteredImage.superposeMasqueTransparentPNGAvecTransparence(Photo, OverlayImage, CopyPhoto, Parameter2);
 
-            var bytes = OverlayImage.ToByteArray();
+            var bytes = OverlayImage.ToByteArray(MagickFormat.Jpeg);
             OverlayImage.Dispose();
             Photo.Dispose();
             InversedPhoto.Dispose();
