@@ -140,6 +140,17 @@ namespace MosaicManagerServer
 
         public static List<CheckingIfThereIsAPictureToSendToEventFolder> FileGetterList { get; set; }
 
+        static SendResponse()
+        {
+            // Linux: Magick.Native brings its own GObject and fontconfig; it must be loaded before libgdiplus
+            // (System.Drawing) and be shown the system fontconfig files, or it aborts the process / draws no text.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                MagickNET.SetFontConfigDirectory("/etc/fonts/");
+                MagickNET.Initialize();
+            }
+        }
+
         public static void sendResponse(HttpListenerRequest request, HttpListenerResponse reponse)
         {
             if (request.HttpMethod == "OPTIONS")
@@ -4041,7 +4052,7 @@ namespace MosaicManagerServer
             }
             else if (whatImage.Length == 4 && whatImage[2].Equals("qrcode/"))
             {
-                webPath = Path.Combine(Constants.mosaicDirectory, Constants.qRCodesDirectory, whatImage[3] + ".jpg");
+                webPath = Path.Combine(Constants.mosaicDirectory, Constants.qRCodesDirectory, WebUtility.UrlDecode(whatImage[3]) + ".jpg");
             }
             if (webPath.Equals(string.Empty))
             {

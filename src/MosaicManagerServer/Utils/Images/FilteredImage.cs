@@ -617,7 +617,7 @@ namespace MosaicManagerServer
 
             image.ResetPage();
             image.Crop(geometry);
-            image.Resize((uint)width, (uint)height);
+            image.Resize(new MagickGeometry((uint)width, (uint)height) { IgnoreAspectRatio = true });
             return image;
         }
 
