@@ -7,6 +7,7 @@ namespace MosaicManagerServer
     {
         public static Boolean IsRunning { get; set; }
         private static FolderWatcher Watcher { get; set; }
+        private static int Generation { get; set; }
         public static void saveData(FolderWatcher watcher)
         {
             IsRunning = false;
@@ -19,8 +20,9 @@ namespace MosaicManagerServer
 
         public static void Run()
         {
+            int generation = ++Generation;
             IsRunning = true;
-            while (IsRunning)
+            while (IsRunning && generation == Generation)
             {
                 Boolean man = false;
                 (bool Val, FileToProcess toPro) = Watcher.TellsIfThereIsAFile();

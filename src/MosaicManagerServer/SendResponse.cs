@@ -4792,7 +4792,7 @@ namespace MosaicManagerServer
                 FileInfo[] files = directory.GetFiles();
                 if (files != null)
                 {
-                    var res = files.Where(file => file.Name.Contains(Path.GetFileNameWithoutExtension(name))).First();
+                    var res = files.Where(file => file.Name.Contains("_" + Path.GetFileNameWithoutExtension(name) + "_")).First();
                     if (res != null)
                     {
                         var newIt = getIteration(res.Name);

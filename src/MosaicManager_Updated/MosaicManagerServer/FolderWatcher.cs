@@ -343,6 +343,7 @@ namespace MosaicManagerServer
                     theEventIsCompleted();
                 }
             }
+            else e.Processed = true;
             Console.WriteLine("On a traite : " + e.FileEvent.Name);
         }
 
@@ -423,7 +424,7 @@ namespace MosaicManagerServer
 
                 this.watcher.EnableRaisingEvents = false;
                 //On va remettre ON_PROCESS à la place de GENERATED
-                foreach (var file in filesS)
+                foreach (var file in dirS.GetFiles("*.jpg"))
                 {
                     var (result, (Column, Row)) = extractColumnAndRowFromName(file.Name);
                     if (result)
