@@ -398,7 +398,7 @@ namespace MosaicManagerServer
         public static void createCorrectTileForBackground(int pieceWidth, int pieceHeight, ref MagickImage ImageToBeTreated, int row, int column, int BackgroundWidth, int BackgroundHeight, ref MagickImage res)
         {
             ImageToBeTreated = FilteredImage.ResizeImage(ImageToBeTreated, pieceWidth, pieceHeight);
-            MagickImage background = FilteredImage.ResizeImage(ImageProcessing.Watcher.Overlay, BackgroundWidth, BackgroundHeight);
+            MagickImage background = FilteredImage.ResizeImage(new MagickImage(ImageProcessing.Watcher.Overlay), BackgroundWidth, BackgroundHeight);
             MagickImage CroppedOverlay = ImageProcessing.extractPart(background, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
             MagickImage temp = new MagickImage(ImageToBeTreated);
             MagickImage mask = new MagickImage(ImageToBeTreated);
