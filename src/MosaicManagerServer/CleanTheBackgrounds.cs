@@ -85,7 +85,7 @@ namespace MosaicManagerServer
 
 
                                 var realFile = allDigitalFiles.Where(file => 
-                                file.Name.Contains(Path.GetFileNameWithoutExtension("_" + endOfName)));
+                                file.Name.Contains("_" + nameInt.ToString() + "."));
                                 int count = realFile.Count();
                                 Console.WriteLine("il y a " + count.ToString() + " fichiers possibles");
                                 FileInfo fi = realFile.FirstOrDefault();
