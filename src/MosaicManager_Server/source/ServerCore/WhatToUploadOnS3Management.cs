@@ -19,7 +19,7 @@ namespace MosaicManagerServer {
         /// <summary>
         /// When true the method addANewStepToUpload can write in the file.
         /// </summary>
-        public static bool CanAddAStep { get; set; }
+        public static bool CanAddAStep { get; set; } = true;
 
         /// <summary>
         /// This method adds a new tile to the file.
