@@ -18,6 +18,13 @@ namespace MosaicManagerServer.Tests
         private readonly MosaicEventServer server;
         public HttpClient Client { get; }
 
+        /// <summary>S3 is out of reach in tests: one attempt, so a call to it fails at once (the SDK's default retries take ~35 s).</summary>
+        static ServerFixture()
+        {
+            Environment.SetEnvironmentVariable("AWS_RETRY_MODE", "standard");
+            Environment.SetEnvironmentVariable("AWS_MAX_ATTEMPTS", "1");
+        }
+
         public ServerFixture()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
