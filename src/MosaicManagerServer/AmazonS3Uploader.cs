@@ -18,7 +18,7 @@ namespace MosaicManagerServer
 
         public static (bool, String) UploadFileWithBucket(string bucket, string keyName, String filePath)
         {
-            while (!FolderWatcher.IsFileReady(filePath)) ;
+            for (int i = 0; !FolderWatcher.IsFileReady(filePath) && i < 1000; i++) System.Threading.Thread.Sleep(10);
             try
             {
                 IAmazonS3 client;
