@@ -37,6 +37,7 @@ namespace MosaicManagerServer {
                             errorInARow = 0;
                         } else {
                             ok = true;
+                            errorInARow = 0;
                             Console.WriteLine("3.Exception in uploader management: " + resultStep.Item2);
                         }
                     }
