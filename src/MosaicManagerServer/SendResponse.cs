@@ -3210,8 +3210,8 @@ namespace MosaicManagerServer
                             }
 
                             res.TileWithoutTagURL = getURLWithName(name + "_" + getMD5(locTile) + ".jpg", false, true, false, false, false);
-                            res.ImageSourceURL = getURLWithName(name + "_" + getMD5(locTile), false, false, true, false, false);
-                            res.CroppedImageSourceURL = getURLWithName(name + "_" + getMD5(res.LocalCroppedImageSource), false, false, false, false, true);
+                            res.ImageSourceURL = getURLWithName(name + "_" + getMD5(res.LocalImageSource) + ".jpg", false, false, true, false, false);
+                            res.CroppedImageSourceURL = getURLWithName(name + "_" + getMD5(res.LocalCroppedImageSource) + ".jpg", false, false, false, false, true);
                             if (files.Length > 0)
                             {
                                 res.DigitalBackgroundURL = getURLWithName(files[0].Name, true, false, false, false, false);
@@ -3257,8 +3257,8 @@ namespace MosaicManagerServer
                         }
 
                         res.TileWithoutTagURL = getURLWithBothNames(whichEvent, name + "_" + getMD5(locTile) + ".jpg", false, true, false, false, false);
-                        res.ImageSourceURL = getURLWithBothNames(whichEvent, name + "_" + getMD5(locTile), false, false, true, false, false);
-                        res.CroppedImageSourceURL = getURLWithBothNames(whichEvent, name + "_" + getMD5(res.LocalCroppedImageSource), false, false, false, false, true);
+                        res.ImageSourceURL = getURLWithBothNames(whichEvent, name + "_" + getMD5(res.LocalImageSource) + ".jpg", false, false, true, false, false);
+                        res.CroppedImageSourceURL = getURLWithBothNames(whichEvent, name + "_" + getMD5(res.LocalCroppedImageSource) + ".jpg", false, false, false, false, true);
                         if (files.Length > 0)
                         {
                             res.DigitalBackgroundURL = getURLWithBothNames(whichEvent, files[0].Name, true, false, false, false, false);
