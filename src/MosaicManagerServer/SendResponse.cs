@@ -1905,7 +1905,7 @@ namespace MosaicManagerServer
                 var path = WebUtility.UrlDecode(param[0]);
                 var eventName = WebUtility.UrlDecode(param[1]);
 
-                var backgroundsDirectory = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.OverlaysAndBackgrounds);
+                var backgroundsDirectory = Path.Combine(Constants.mosaicDirectory, eventName, Constants.OverlaysAndBackgrounds);
 
                 if (File.Exists(path))
                 {
@@ -2004,7 +2004,10 @@ namespace MosaicManagerServer
                         Console.WriteLine("On construit le fichier ");
                         // colored background
                         MagickImage sampleImage = new MagickImage(MagickColor.FromRgb((byte)red, (byte)green, (byte)blue), 16000, 16000);
-
+                        if (!Directory.Exists(Path.Combine(Constants.mosaicDirectory, Constants.allBackgrounds)))
+                        {
+                            Directory.CreateDirectory(Path.Combine(Constants.mosaicDirectory, Constants.allBackgrounds));
+                        }
                         sampleImage.Write(res);
                         sampleImage.Dispose();
 
