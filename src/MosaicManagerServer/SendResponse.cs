@@ -2004,6 +2004,7 @@ namespace MosaicManagerServer
                         Console.WriteLine("On construit le fichier ");
                         // colored background
                         MagickImage sampleImage = new MagickImage(MagickColor.FromRgb((byte)red, (byte)green, (byte)blue), 16000, 16000);
+
                         if (!Directory.Exists(Path.Combine(Constants.mosaicDirectory, Constants.allBackgrounds)))
                         {
                             Directory.CreateDirectory(Path.Combine(Constants.mosaicDirectory, Constants.allBackgrounds));
