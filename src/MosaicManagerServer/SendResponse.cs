@@ -2311,7 +2311,7 @@ namespace MosaicManagerServer
                 {
                     FileGetterList = new List<CheckingIfThereIsAPictureToSendToEventFolder>();
                 }
-                CheckingIfThereIsAPictureToSendToEventFolder checker = new CheckingIfThereIsAPictureToSendToEventFolder(eventFolder, getterFolder);
+                CheckingIfThereIsAPictureToSendToEventFolder checker = new CheckingIfThereIsAPictureToSendToEventFolder(getterFolder, eventFolder);
                 FileGetterList.Add(checker);
                 result = "done";
             }

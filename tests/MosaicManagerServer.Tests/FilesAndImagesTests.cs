@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>File getters, image information and file serving (jobs 16 to 18), through the running server.</summary>
+    /// <summary>The downloader, file getters, image information and file serving (jobs 15 to 18), through the running server.</summary>
     [Collection("server")]
     public class FilesAndImagesTests : IDisposable
     {
@@ -35,29 +35,46 @@ namespace MosaicManagerServer.Tests
         }
 
         [Fact]
-        public void FileGetterCopiesNewJpgsUntilStopped()
+        public void FileGetterSendsNewJpgsToTheEventFolderUntilStopped()
         {
-            var from = Directory.CreateDirectory(Path.Combine(folder, "from")).FullName;
-            var to = Directory.CreateDirectory(Path.Combine(folder, "to")).FullName;
+            var eventFolder = Directory.CreateDirectory(Path.Combine(folder, "event")).FullName;
+            var getterFolder = Directory.CreateDirectory(Path.Combine(folder, "getter")).FullName;
             var jpg = Picture("a.jpg", MagickFormat.Jpeg);
-            File.Copy(jpg, Path.Combine(to, "a.jpg"));
+            File.Copy(jpg, Path.Combine(eventFolder, "a.jpg"));
             try
             {
-                Assert.Equal("done", server.Post("launchFileGetter/", from, to));
-                File.Copy(Picture("b.png", MagickFormat.Png), Path.Combine(from, "b.png"));
-                File.Copy(jpg, Path.Combine(from, "a.jpg"));
-                for (int i = 0; i < 100 && !File.Exists(Path.Combine(to, "ax.jpg")); i++) Thread.Sleep(100);
-                Assert.Equal(File.ReadAllBytes(jpg), File.ReadAllBytes(Path.Combine(to, "ax.jpg")));
+                Assert.Equal("done", server.Post("launchFileGetter/", eventFolder, getterFolder));
+                File.Copy(Picture("b.png", MagickFormat.Png), Path.Combine(getterFolder, "b.png"));
+                File.Copy(jpg, Path.Combine(getterFolder, "a.jpg"));
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(eventFolder, "ax.jpg")); i++) Thread.Sleep(100);
+                Assert.Equal(File.ReadAllBytes(jpg), File.ReadAllBytes(Path.Combine(eventFolder, "ax.jpg")));
             }
             finally
             {
                 Assert.Equal("done", server.Get("stopAllGetters/"));
             }
-            File.Copy(jpg, Path.Combine(from, "c.jpg"));
+            File.Copy(jpg, Path.Combine(getterFolder, "c.jpg"));
             Thread.Sleep(1000);
-            var copied = Array.ConvertAll(Directory.GetFiles(to), Path.GetFileName);
+            var copied = Array.ConvertAll(Directory.GetFiles(eventFolder), Path.GetFileName);
             Array.Sort(copied);
             Assert.Equal(new[] { "a.jpg", "ax.jpg" }, copied);
+        }
+
+        [Fact]
+        public void DownloaderRunsUntilStopped()
+        {
+            Assert.Equal("done", server.Get("drivesForDownloader/"));
+            Assert.Equal("done", server.Post("launchDownloader/", "1000", folder));
+            Assert.Equal("yes", server.Get("isDownloaderRunning/"));
+            Assert.Equal("no", server.Get("isDownloaderDownloading/"));
+            Assert.Equal("done", server.Get("stopDownloader/"));
+            var running = "yes";
+            for (int i = 0; i < 50 && running == "yes"; i++)
+            {
+                Thread.Sleep(100);
+                running = server.Get("isDownloaderRunning/");
+            }
+            Assert.Equal("no", running);
         }
 
         [Fact]
