@@ -100,12 +100,6 @@ namespace MosaicManagerServer.Tests
             using (var md5 = MD5.Create()) return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLower();
         }
 
-        private static void Jpeg(string path, string color, int size = 8)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var image = new MagickImage(new MagickColor(color), (uint)size, (uint)size)) image.Write(path, MagickFormat.Jpeg);
-        }
-
         /// <summary>A 4x4 MustUpload event (one tile: under the demo's 15 %) holding tile C1R1 as the tile pipeline leaves it (ImageProcessing.Run), its step in whatToUpload.txt.</summary>
         private (string name, string folder, string source) EventWithATile()
         {
@@ -113,14 +107,14 @@ namespace MosaicManagerServer.Tests
             var folder = Path.Combine(Constants.mosaicDirectory, name);
             folders.Add(folder);
             var source = Path.Combine(folder, "photo.jpg");
-            Jpeg(Path.Combine(folder, Constants.overlayFileName), "gray", 40);
-            Jpeg(Path.Combine(folder, Constants.backgroundFileName), "white", 40);
-            Jpeg(source, "red");
-            Jpeg(Path.Combine(folder, Constants.croppedDirectory, "photo.jpg"), "orange");
-            Jpeg(Path.Combine(folder, Constants.tilesDirectory, "C1R1.jpg"), "blue");
-            Jpeg(Path.Combine(folder, Constants.tilesDirectory, "C1R1.WT"), "green");
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.overlayFileName), "gray", 40, 40);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.backgroundFileName), "white", 40, 40);
+            ServerFixture.Jpeg(source, "red", 8, 8);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.croppedDirectory, "photo.jpg"), "orange", 8, 8);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.tilesDirectory, "C1R1.jpg"), "blue", 8, 8);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.tilesDirectory, "C1R1.WT"), "green", 8, 8);
             File.WriteAllText(Path.Combine(folder, Constants.tilesDirectory, "C1R1.txt"), source);
-            Jpeg(Path.Combine(folder, Constants.digitalDirectory, "Background_C1R1_1.jpg"), "yellow");
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.digitalDirectory, "Background_C1R1_1.jpg"), "yellow", 8, 8);
             File.WriteAllText(Path.Combine(folder, "whatToUpload.txt"), "C1R1" + Environment.NewLine);
             return (name, folder, source);
         }

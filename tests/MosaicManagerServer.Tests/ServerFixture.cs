@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using ImageMagick;
 using MosaicManagerServer;
 using Xunit;
 
@@ -44,6 +46,14 @@ namespace MosaicManagerServer.Tests
             var body = string.Join("&", values.Select((v, i) => (char)('a' + i) + "=" + WebUtility.UrlEncode(v)));
             var content = new StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
             return Client.PostAsync(segment, content).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        /// <summary>Writes a plain-colour JPEG, its folder made when missing, and gives its path.</summary>
+        public static string Jpeg(string path, string color, int width, int height)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var image = new MagickImage(new MagickColor(color), (uint)width, (uint)height)) image.Write(path, MagickFormat.Jpeg);
+            return path;
         }
 
         public void Dispose()

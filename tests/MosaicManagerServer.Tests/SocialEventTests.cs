@@ -49,12 +49,6 @@ namespace MosaicManagerServer.Tests
             NumberOfTilesPerPicture = 1, Parameter1 = 80, Parameter2 = 40, Hours = 4, IsItADigitalEvent = true, IsItLongRun = true
         }.ToJSONString();
 
-        private static string Jpeg(string path, string color, int width, int height)
-        {
-            using (var image = new MagickImage(new MagickColor(color), (uint)width, (uint)height)) image.Write(path, MagickFormat.Jpeg);
-            return path;
-        }
-
         private static string[] Files(string folder) => Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 
         private static (uint, uint) Size(string path)
@@ -79,7 +73,7 @@ namespace MosaicManagerServer.Tests
 
             Assert.Equal("done", server.Post("startWatching/", Mev("g")));
             Assert.Equal("1", server.Get("tilesLeft/"));
-            File.Copy(Jpeg(Path.Combine(app, "p1.jpg"), "#E02020", 40, 30), Path.Combine(folder, "p1.jpg"));
+            File.Copy(ServerFixture.Jpeg(Path.Combine(app, "p1.jpg"), "#E02020", 40, 30), Path.Combine(folder, "p1.jpg"));
             for (int i = 0; i < 300 && !(server.Get("tilesLeft/") == "3" && Directory.GetFiles(digital).Length == 2); i++) Thread.Sleep(100);
 
             // The 1x1 grid is full: it is 2x2 now, its cell made, with the overlay and background of step 1 and the step image to go on from.
@@ -95,7 +89,7 @@ namespace MosaicManagerServer.Tests
             Assert.Equal("Path to backgrounds does not exist", server.Post("lastBackgroundForSocial/", id + "none"));
 
             // Demo: 1 cell of 4 passes 15 %, so the next photo ends the event before step 1 fills.
-            File.Copy(Jpeg(Path.Combine(app, "p2.jpg"), "#20E020", 40, 30), Path.Combine(folder, "p2.jpg"));
+            File.Copy(ServerFixture.Jpeg(Path.Combine(app, "p2.jpg"), "#20E020", 40, 30), Path.Combine(folder, "p2.jpg"));
             for (int i = 0; i < 300 && !File.Exists(Path.Combine(app, name + "_Completed.txt")); i++) Thread.Sleep(100);
             Assert.True(File.Exists(Path.Combine(app, name + "_Completed.txt")));
             Assert.Equal("3", server.Get("tilesLeft/"));
@@ -112,7 +106,7 @@ namespace MosaicManagerServer.Tests
             Assert.Equal("done", server.Post("createEventDirectories/", name, "true", "true"));
             Assert.Equal("done", server.Post("createEventDirectories/", id + "r", "true", "true"));
             foreach (var marker in Directory.GetFiles(app)) File.Delete(marker);
-            string overlay = Jpeg(Path.Combine(app, "overlay.jpg"), "#3060C0", 64, 64), background = Jpeg(Path.Combine(app, "background.jpg"), "#C06030", 64, 64);
+            string overlay = ServerFixture.Jpeg(Path.Combine(app, "overlay.jpg"), "#3060C0", 64, 64), background = ServerFixture.Jpeg(Path.Combine(app, "background.jpg"), "#C06030", 64, 64);
             Assert.Equal("Overlay file does not exist.", server.Post("createOverlays/", Path.Combine(app, "none.jpg"), name));
             Assert.Equal("Background file does not exist.", server.Post("createBackgrounds/", Path.Combine(app, "none.jpg"), name));
 
@@ -157,7 +151,7 @@ namespace MosaicManagerServer.Tests
             string name = id + "s", folder = Folder("s"), individual = Path.Combine(folder, "individual");
             Directory.CreateDirectory(individual);
             Assert.Equal("done", server.Post("uniqueID/", id));
-            Jpeg(string.Format(Constants.individualOverlay, name), "#3060C0", 8, 8);
+            ServerFixture.Jpeg(string.Format(Constants.individualOverlay, name), "#3060C0", 8, 8);
             foreach (var f in new[] { Constants.individualIntro, Constants.individualOutro, Constants.individualSound }) File.WriteAllText(string.Format(f, name), Path.GetFileName(f));
 
             Assert.Equal("done", server.Post("sendJson/", name, "{\"title\":\"Social & co\"}"));

@@ -40,9 +40,9 @@ namespace MosaicManagerServer.Tests
             string folder = Dir(name);
             Directory.CreateDirectory(Path.Combine(folder, Constants.tilesDirectory));
             Directory.CreateDirectory(Path.Combine(folder, Constants.digitalDirectory));
-            Image(Path.Combine(folder, Constants.overlayFileName), "#4080C0", 60, 60);
-            Image(Path.Combine(folder, Constants.backgroundFileName), "#FFFFFF", 60, 60);
-            Image(Path.Combine(folder, Constants.backgroundForDigitals), "#FFFFFF", 60, 60);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.overlayFileName), "#4080C0", 60, 60);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.backgroundFileName), "#FFFFFF", 60, 60);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.backgroundForDigitals), "#FFFFFF", 60, 60);
             return "{Columns=" + columns + ", Rows=" + rows + ", Name=" + id + name + ", Overlay=" + Path.Combine(folder, Constants.overlayFileName)
                 + ", Background=" + Path.Combine(folder, Constants.backgroundFileName) + ", NumberOfTilesPerPicture=1"
                 + ", MustUpload=False, IsItADigitalEvent=True, IsItAPrintEvent=False, Folder=" + folder
@@ -51,17 +51,11 @@ namespace MosaicManagerServer.Tests
                 + "Hours=4, Minutes=0, SecondaryFolder1=, SecondaryFolder2=, SecondaryFolder3=, SecondaryFolder4=, SecondaryFolder5=, IsItLongRun=False, TheIndividual=null}";
         }
 
-        private static void Image(string path, string color, int width, int height)
-        {
-            using (var image = new MagickImage(new MagickColor(color), (uint)width, (uint)height))
-                image.Write(path, MagickFormat.Jpg);
-        }
-
         /// <summary>Copies a new photo into the event folder, as a camera or a user does.</summary>
         private string Drop(string name, string photo, string color)
         {
             string made = Path.Combine(root, "src", photo);
-            Image(made, color, 40, 30);
+            ServerFixture.Jpeg(made, color, 40, 30);
             File.Copy(made, Path.Combine(Dir(name), photo));
             return Path.Combine(Dir(name), photo);
         }
@@ -100,7 +94,7 @@ namespace MosaicManagerServer.Tests
 
             // A new BackgroundForDigitals.jpg in the folder is no photo and must not hold back the next one.
             File.Delete(Path.Combine(Dir("W"), Constants.backgroundForDigitals));
-            Image(Path.Combine(Dir("W"), Constants.backgroundForDigitals), "#FFFFFF", 60, 60);
+            ServerFixture.Jpeg(Path.Combine(Dir("W"), Constants.backgroundForDigitals), "#FFFFFF", 60, 60);
             Thread.Sleep(1500);
             Assert.Equal("done", server.Get("pickAndCopyRandomly/"));
             WaitFor(() => server.Get("tilesLeft/") == "7" && Files("W", "digital").Length == 2, "second tile, from p1x.jpg");
@@ -183,9 +177,9 @@ namespace MosaicManagerServer.Tests
         {
             // 1x40 grid, background k made by the tile C1Rk: C1R10..C1R19 look like C1R1, iterations 20..40 like 2, 3, 4.
             string ev = NewEvent("R", 1, 40), folder = Dir("R");
-            Image(Path.Combine(folder, Constants.backgroundFileName), "#FFFFFF", 4, 160);
+            ServerFixture.Jpeg(Path.Combine(folder, Constants.backgroundFileName), "#FFFFFF", 4, 160);
             for (int k = 1; k <= 40; k++)
-                Image(Path.Combine(folder, "digital", "Background_C1R" + k + "_" + k + ".jpg"), "#202020", 4, 160);
+                ServerFixture.Jpeg(Path.Combine(folder, "digital", "Background_C1R" + k + "_" + k + ".jpg"), "#202020", 4, 160);
             foreach (var ext in new[] { ".jpg", ".WT" }) File.WriteAllText(Path.Combine(folder, "Tiles", "C1R1" + ext), "x");
             File.WriteAllText(Path.Combine(folder, "Tiles", "C1R1.txt"), Drop("R", "p.jpg", "#E02020"));
 
