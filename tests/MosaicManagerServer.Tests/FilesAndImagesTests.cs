@@ -45,7 +45,9 @@ namespace MosaicManagerServer.Tests
             {
                 Assert.Equal("done", server.Post("launchFileGetter/", eventFolder, getterFolder));
                 File.Copy(Picture("b.png", MagickFormat.Png), Path.Combine(getterFolder, "b.png"));
-                File.Copy(jpg, Path.Combine(getterFolder, "a.jpg"));
+                // the photo arrives whole, as from a camera's own process (a copy in this process would share its file with the getter's)
+                File.Copy(jpg, Path.Combine(folder, "new.jpg"));
+                File.Move(Path.Combine(folder, "new.jpg"), Path.Combine(getterFolder, "a.jpg"));
                 for (int i = 0; i < 100 && !File.Exists(Path.Combine(eventFolder, "ax.jpg")); i++) Thread.Sleep(100);
                 Assert.Equal(File.ReadAllBytes(jpg), File.ReadAllBytes(Path.Combine(eventFolder, "ax.jpg")));
             }
