@@ -97,7 +97,7 @@ namespace MosaicManagerServer
                                     int height = (int)digitalImage.Height / SendResponse.TheEvent.Rows;
                                     CleanPartOfBackground = FilteredImage.ResizeImage(CleanPartOfBackground, width, height);
                                     digitalImage.Composite(CleanPartOfBackground, column * width, row * height);
-                                    string fileName = fi.FullName.Replace(endOfName, (nameInt-1).ToString() + ".jpg");
+                                    string fileName = Path.Combine(fi.DirectoryName, fi.Name.Replace("_" + nameInt.ToString() + ".", "_" + (nameInt-1).ToString() + "."));
                                     Console.WriteLine("On sauvegarde en:" + fileName);
                                     digitalImage.Write(fileName);
                                     digitalImage.Dispose();

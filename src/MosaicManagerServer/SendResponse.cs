@@ -1557,6 +1557,7 @@ namespace MosaicManagerServer
             if (param.Length == 1)
             {
                 var name = WebUtility.UrlDecode(param[0]);
+                MosaicPreview.ensureInside(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages"), name);
                 if (Directory.Exists(name))
                 {
                     Directory.Delete(name, true);
@@ -2258,6 +2259,7 @@ namespace MosaicManagerServer
             {
                 var name = WebUtility.UrlDecode(param[0]);
                 var localPath = Path.Combine(Constants.mosaicDirectory, name);
+                MosaicPreview.ensureInside(Constants.mosaicDirectory, localPath);
                 if (Directory.Exists(localPath))
                 {
                     var directory = new DirectoryInfo(localPath);
@@ -3964,6 +3966,7 @@ namespace MosaicManagerServer
                 {
                     var source = WebUtility.UrlDecode(param[0]);
                     var destination = WebUtility.UrlDecode(param[1]);
+                    MosaicPreview.ensureInside(Constants.mosaicDirectory, destination);
                     if (File.Exists(source))
                     {
                         var path = Path.GetDirectoryName(destination);
@@ -3998,6 +4001,7 @@ namespace MosaicManagerServer
                 {
                     var source = WebUtility.UrlDecode(param[0]);
                     var destination = WebUtility.UrlDecode(param[1]);
+                    MosaicPreview.ensureInside(Constants.mosaicDirectory, destination);
                     if (File.Exists(source))
                     {
                         if (IsCmyk(new MagickImage(source)))
@@ -4045,14 +4049,14 @@ namespace MosaicManagerServer
         private static byte[] iWillGiveTheImage(HttpListenerResponse reponse, string[] whatImage)
         {
             var webPath = string.Empty;
-            if (whatImage.Length == 3 && whatImage[2].Equals("overlay"))
+            if (whatImage.Length == 4 && whatImage[3].Equals("overlay"))
             {
-                webPath = Path.Combine(Constants.mosaicDirectory, whatImage[1], "Overlay.jpg");
+                webPath = Path.Combine(Constants.mosaicDirectory, WebUtility.UrlDecode(whatImage[2]), "Overlay.jpg");
             }
-            else if (whatImage.Length == 3 && whatImage[2].Equals("background"))
+            else if (whatImage.Length == 4 && whatImage[3].Equals("background"))
             {
 
-                webPath = Path.Combine(Constants.mosaicDirectory, whatImage[1], "Background.jpg");
+                webPath = Path.Combine(Constants.mosaicDirectory, WebUtility.UrlDecode(whatImage[2]), "Background.jpg");
             }
             else if (whatImage.Length == 4 && whatImage[2].Equals("qrcode/"))
             {
@@ -4082,6 +4086,7 @@ namespace MosaicManagerServer
         {
             // set the content type and the ratio
             reponse.ContentType = "image/png";
+            MosaicPreview.ensureInside(Constants.mosaicDirectory, nameOfFile);
             return File.ReadAllBytes(nameOfFile);
         }
 
@@ -4089,12 +4094,14 @@ namespace MosaicManagerServer
         {
             // set the content type and the ratio
             reponse.ContentType = "image/jpeg";
+            MosaicPreview.ensureInside(Constants.mosaicDirectory, nameOfFile);
             return File.ReadAllBytes(nameOfFile);
         }
         private static byte[] readHTML(HttpListenerResponse reponse, string path)
         {
             // set the content type and the ratio
             reponse.ContentType = "text/html";
+            MosaicPreview.ensureInside(Constants.mosaicDirectory, path);
             var text = File.ReadAllText(path);
             return Encoding.UTF8.GetBytes(text);
         }
@@ -5094,6 +5101,7 @@ namespace MosaicManagerServer
             try
             {
                 batFileName = Path.Combine(PrintOptions.BatFilePath, PrintOptions.BatFileName);
+                MosaicPreview.ensureInside(Constants.mosaicDirectory, batFileName);
                 batParam = string.Format("\"{0}\" {1} {2} {3} \"{4}\" \"{5}\"", (fileToPrint ?? string.Empty).Replace("\"", string.Empty), 1, false, false, (PrintOptions.BatFilePath ?? string.Empty).Replace("\"", string.Empty), (PrintOptions.PrinterName ?? string.Empty).Replace("\"", string.Empty));
                 Console.WriteLine("In iWillPrint --> " + batParam);
                 Console.WriteLine("iWillPrint with --> " + batFileName);

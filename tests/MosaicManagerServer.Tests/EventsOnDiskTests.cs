@@ -112,6 +112,10 @@ namespace MosaicManagerServer.Tests
             Assert.DoesNotContain(Search(found), e => e.Name == name);
             Assert.Equal("no", server.Post("checkIfFinishedWhenRecovering/", found.ToJSONString()));
 
+            // A name that leads out of the mosaic folder deletes nothing.
+            var kept = UserFile("kept.jpg", "red", 2, 2);
+            Assert.Equal("", server.Post("deleteEventOnDisk/", Path.GetDirectoryName(kept)));
+            Assert.True(File.Exists(kept));
             Assert.Equal("done", server.Post("deleteEventOnDisk/", name));
             Assert.False(Directory.Exists(folder));
             Assert.Equal("No directory", server.Post("deleteEventOnDisk/", name));
@@ -155,7 +159,19 @@ namespace MosaicManagerServer.Tests
             // copyFileFromTo makes the destination's folder.
             Assert.Equal("done", server.Post("copyFileFromTo/", background, Path.Combine(folder, "a", "b.jpg")));
             Assert.Equal("yes", server.Post("ifExists/", Path.Combine(folder, "a", "b.jpg")));
+            // Both copies write only into the mosaic folder.
+            Assert.Equal("The path is outside of its base folder.", server.Post("copyFileFromTo/", background, Path.Combine(userDir, "b.jpg")));
+            Assert.Equal("The path is outside of its base folder.", server.Post("copyFromTo/", background, Path.Combine(userDir, "b.jpg")));
+            Assert.False(File.Exists(Path.Combine(userDir, "b.jpg")));
             Assert.Equal("Event null after deserialisation", server.Post("verifyEvent/", "{Columns=2, Rows=2, Name=" + name + "}"));
+        }
+
+        [Fact]
+        public void AnEventTextKeepsItsIndividual()
+        {
+            var individual = new Individual { Intro = true, HardLight = 70, Opacity = 30, EffectType = 2 };
+            var text = Mev("t3_i", 2, 2).Replace("TheIndividual=null", "TheIndividual=" + JsonConvert.SerializeObject(individual));
+            Assert.Equal(individual, MosaicEvent.FromJSONString(text).TheIndividual);
         }
 
         [Fact]

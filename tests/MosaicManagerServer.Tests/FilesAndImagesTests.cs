@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using ImageMagick;
+using Serialization;
 using Xunit;
 
 namespace MosaicManagerServer.Tests
@@ -20,7 +21,14 @@ namespace MosaicManagerServer.Tests
             Directory.CreateDirectory(folder);
         }
 
-        public void Dispose() => Directory.Delete(folder, true);
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+            if (Directory.Exists(Served)) Directory.Delete(Served, true);
+        }
+
+        /// <summary>An event folder under the mosaic folder, whose files the server serves.</summary>
+        private string Served => Path.Combine(Constants.mosaicDirectory, Path.GetFileName(folder));
 
         private string Picture(string name, MagickFormat format, ColorSpace colorSpace = ColorSpace.sRGB)
         {
@@ -112,9 +120,12 @@ namespace MosaicManagerServer.Tests
         [Fact]
         public async Task FilesAreServed()
         {
-            var jpg = Picture("a.jpg", MagickFormat.Jpeg);
-            var png = Picture("b.png", MagickFormat.Png);
-            var page = Path.Combine(folder, "p.html");
+            Directory.CreateDirectory(Served);
+            var jpg = Path.Combine(Served, "Overlay.jpg");
+            File.Copy(Picture("a.jpg", MagickFormat.Jpeg), jpg);
+            var png = Path.Combine(Served, "b.png");
+            File.Copy(Picture("b.png", MagickFormat.Png), png);
+            var page = Path.Combine(Served, "p.html");
             File.WriteAllText(page, "<html>p</html>");
             foreach (var (path, type) in new[] { (jpg, "image/jpeg"), (png, "image/png"), (page, "text/html") })
             {
@@ -122,6 +133,12 @@ namespace MosaicManagerServer.Tests
                 Assert.Equal(type, answer.Content.Headers.ContentType.MediaType);
                 Assert.Equal(File.ReadAllBytes(path), await answer.Content.ReadAsByteArrayAsync());
             }
+            // an event's overlay by the event's name
+            Assert.Equal(File.ReadAllBytes(jpg), await server.Client.GetByteArrayAsync("image/" + Path.GetFileName(Served) + "/overlay"));
+            // files out of the mosaic folder are not served
+            Assert.Empty(await server.Client.GetByteArrayAsync("image/" + Uri.EscapeDataString(Path.Combine(folder, "a.jpg"))));
+            File.Copy(page, Path.Combine(folder, "p.html"));
+            Assert.Empty(await server.Client.GetByteArrayAsync("html/" + Uri.EscapeDataString(Path.Combine(folder, "p.html"))));
 
             // The slide show page goes to the Desktop folder: keep what was there.
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);

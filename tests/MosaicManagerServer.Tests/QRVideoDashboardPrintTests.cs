@@ -17,7 +17,7 @@ namespace MosaicManagerServer.Tests
 
         private static string Unique(string what) => what + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private static string EventText(string name, bool digital, int columns, int rows, int paper)
+        private static string EventText(string name, bool digital, int columns, int rows, double paper)
         {
             var folder = Path.Combine(Constants.mosaicDirectory, name);
             return $"{{Columns={columns}, Rows={rows}, Name={name}, Overlay={folder}/Overlay.jpg, Background={folder}/Background.jpg, " +
@@ -84,23 +84,28 @@ namespace MosaicManagerServer.Tests
         {
             var name = Unique("Dash8");
             var pdf = Path.Combine(Constants.mosaicDirectory, Constants.dashboardDirectory, name + ".pdf");
-            var appFiles = Path.Combine(Path.GetTempPath(), Unique("AppFiles8"));
+            // the app's files lie in its package folder
+            var appFiles = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", Unique("AppFiles8"));
+            var outside = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Unique("NotAppFiles8"))).FullName;
             try
             {
-                Assert.Equal("done", server.Post("createDashboard/", EventText(name, false, 2, 1, 1), "black"));
-                // one inch (72 points) a cell and half a cell of margin around: 3 x 2 inches
-                Assert.Contains("/MediaBox [0 0 216 144]", File.ReadAllText(pdf));
+                Assert.Equal("done", server.Post("createDashboard/", EventText(name, false, 2, 1, 1.5), "black"));
+                // one and a half inch (108 points) a cell and half a cell of margin around: 4.5 x 3 inches
+                Assert.Contains("/MediaBox [0 0 324 216]", File.ReadAllText(pdf));
 
                 Assert.Equal("File does not exist", server.Post("copyToAppFiles/", name + "x", appFiles));
                 Assert.Equal("done", server.Post("copyToAppFiles/", name, appFiles));
                 Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(Path.Combine(appFiles, name + ".pdf")));
                 Assert.Equal("done", server.Post("deleteAllFilesInAppFiles/", appFiles));
                 Assert.False(Directory.Exists(appFiles));
+                Assert.Equal("", server.Post("deleteAllFilesInAppFiles/", outside));
+                Assert.True(Directory.Exists(outside));
             }
             finally
             {
                 File.Delete(pdf);
                 if (Directory.Exists(appFiles)) Directory.Delete(appFiles, true);
+                if (Directory.Exists(outside)) Directory.Delete(outside, true);
             }
         }
 
@@ -108,8 +113,9 @@ namespace MosaicManagerServer.Tests
         public void PrintRunsTheNamedFileWithTheTileAndPrinter()
         {
             var name = Unique("Print8");
-            var dir = Path.Combine(Path.GetTempPath(), Unique("bat8 "));
+            var dir = Path.Combine(Constants.mosaicDirectory, Unique("bat8 "));
             var calls = Path.Combine(dir, "calls.txt");
+            var outside = Path.Combine(Path.GetTempPath(), Unique("bat8 "));
             try
             {
                 // a missing file is written with the default .bat
@@ -118,17 +124,25 @@ namespace MosaicManagerServer.Tests
 
                 File.WriteAllText(Path.Combine(dir, "rec.sh"), "#!/bin/sh\nfor a in \"$@\"; do echo \"[$a]\"; done > calls.tmp && mv calls.tmp calls.txt\n");
                 Process.Start("chmod", "+x \"" + Path.Combine(dir, "rec.sh") + "\"").WaitForExit();
+                // a program out of the mosaic folder is not run
+                Directory.CreateDirectory(outside);
+                File.Copy(Path.Combine(dir, "rec.sh"), Path.Combine(outside, "rec.sh"));
+                Process.Start("chmod", "+x \"" + Path.Combine(outside, "rec.sh") + "\"").WaitForExit();
+                Assert.Equal("done", server.Post("printOptions/", "{\"BatFilePath\":\"" + outside + "\",\"BatFileName\":\"rec.sh\",\"PrinterName\":\"P 1\"}"));
+                Assert.EndsWith(" failed", server.Post("print/", "C2R1.jpg", EventText(name, false, 2, 1, 4)));
                 Assert.Equal("done", server.Post("printOptions/", "{\"BatFilePath\":\"" + dir + "\",\"BatFileName\":\"rec.sh\",\"PrinterName\":\"P 1\"}"));
                 Assert.Equal("done", server.Post("print/", "C2R1.jpg", EventText(name, false, 2, 1, 4)));
 
                 for (int i = 0; i < 50 && !File.Exists(calls); i++) Thread.Sleep(100);
                 var tile = Path.Combine(Constants.mosaicDirectory, name, Constants.tilesDirectory, "C2R1.jpg");
                 Assert.Equal(new[] { "[" + tile + "]", "[1]", "[False]", "[False]", "[" + dir + "]", "[P 1]" }, File.ReadAllLines(calls));
+                Assert.False(File.Exists(Path.Combine(outside, "calls.txt")));
             }
             finally
             {
                 SendResponse.PrintOptions = null;
                 Directory.Delete(dir, true);
+                Directory.Delete(outside, true);
             }
         }
     }

@@ -170,6 +170,34 @@ namespace MosaicManagerServer.Tests
         }
 
         [Fact]
+        public void AStepWhoseJsonIsNotUploadedStaysWhileTheStepAfterItIsUploaded()
+        {
+            var (name, folder, _) = EventWithATile();
+            string tiles = Path.Combine(folder, Constants.tilesDirectory), digital = Path.Combine(folder, Constants.digitalDirectory);
+            foreach (var ext in new[] { ".jpg", ".WT", ".txt" }) File.Copy(Path.Combine(tiles, "C1R1" + ext), Path.Combine(tiles, "C2R1" + ext));
+            File.Copy(Path.Combine(digital, "Background_C1R1_1.jpg"), Path.Combine(digital, "Background_C2R1_2.jpg"));
+            File.AppendAllText(Path.Combine(folder, "whatToUpload.txt"), "C2R1" + Environment.NewLine);
+            // C1R1 has its social video JSON, and its bucket is missing: C1R1 fails three times, then C2R1 is uploaded.
+            Directory.CreateDirectory(Path.Combine(folder, Constants.jsonDirectoryForSocialVideo));
+            File.WriteAllText(Path.Combine(folder, Constants.jsonDirectoryForSocialVideo, "C1R1_1.prodmm"), "{}");
+            using (var client = s3.Client()) client.DeleteBucket("soft-mosaic-remote");
+            try
+            {
+                Assert.Equal("done", server.Post("startUpload/", Mev(name)));
+                for (var until = DateTime.Now.AddSeconds(30); server.Post("readUploadFile/", name).Contains("C2R1"); Thread.Sleep(200))
+                    Assert.True(DateTime.Now < until, "C2R1 was not uploaded");
+                Assert.Contains(uid + "/" + name + "/digital/Background_C2R1_2.jpg", s3.Keys("example-app-data", uid + "/"));
+                Assert.Equal("C1R1", server.Post("readUploadFile/", name).Trim());
+            }
+            finally
+            {
+                using (var client = s3.Client()) client.PutBucket("soft-mosaic-remote");
+            }
+            WaitForNoStep(name);
+            Assert.Equal(new[] { "MosaicManager/" + uid + "/" + name + "/1.prodmm" }, s3.Keys("soft-mosaic-remote", "MosaicManager/" + uid + "/"));
+        }
+
+        [Fact]
         public void UploadOfAFileThatDoesNotExistAnswers()
         {
             var missing = Path.Combine(Constants.mosaicDirectory, "t7_none_" + Guid.NewGuid().ToString("N"), "Simulation.jpg");

@@ -38,7 +38,7 @@ namespace MosaicManagerServer.Tests
             SendResponse.TheEvent = null;
             foreach (var dir in Directory.GetDirectories(Constants.mosaicDirectory, id + "*")) Directory.Delete(dir, true);
             if (!Directory.Exists(Constants.simulationsDirectory)) return;
-            File.Delete(Path.Combine(Constants.simulationsDirectory, "Simulation_CurrentState_" + id + "g.jpg")); // the step image
+            foreach (var name in new[] { "g", "c" }) File.Delete(Path.Combine(Constants.simulationsDirectory, "Simulation_CurrentState_" + id + name + ".jpg")); // the step images
             if (Directory.GetFileSystemEntries(Constants.simulationsDirectory).Length == 0) Directory.Delete(Constants.simulationsDirectory);
         }
 
@@ -97,6 +97,22 @@ namespace MosaicManagerServer.Tests
 
             Assert.Equal("done", server.Get("noLockdown/"));
             Assert.Equal((false, 0), (SendResponse.LongRun, SendResponse.IncreaseStep));
+        }
+
+        [Fact]
+        public void ALongRunEventGrowsWhenItsLastCellIsCoveredByHand()
+        {
+            string name = id + "c", folder = Folder("c"), ev = Mev("c").Replace("IsCoverToggled=False", "IsCoverToggled=True");
+            Assert.Equal("done", server.Get("lockdown/"));
+            Assert.Equal("done", server.Post("createEventDirectories/", name, "true", "true"));
+            ServerFixture.Jpeg(Path.Combine(folder, "p0.jpg"), "#E02020", 40, 30); // a photo to cover with
+            Assert.Equal("done", server.Post("startWatching/", ev));
+            Assert.Equal("done", server.Get("pause/"));
+
+            // The only cell of the 1x1 grid is covered by hand: the grid grows to 2x2, as when a photo fills it.
+            Assert.Equal("done", server.Post("delete/", "C1R1.jpg", Path.Combine(folder, Constants.tilesDirectory), ev));
+            Assert.Equal("3", server.Get("tilesLeft/"));
+            Assert.False(File.Exists(Path.Combine(app, name + "_Completed.txt")));
         }
 
         [Fact]

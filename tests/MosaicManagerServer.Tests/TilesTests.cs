@@ -131,8 +131,11 @@ namespace MosaicManagerServer.Tests
             Assert.Equal("done", server.Get("stopWatching/"));
 
             // 1x1 grid, an ignored file outside it: the tile made stays made, the next photo ends the event.
+            // Its tiles folder is made at the start: the grid is this event's, not the last one's.
             string ev1 = NewEvent("J", 1, 1);
+            Directory.Delete(Path.Combine(Dir("J"), "Tiles"));
             Assert.Equal("done", server.Post("startWatching/", ev1));
+            Assert.Equal("1", server.Get("tilesLeft/"));
             Assert.Equal("done", server.Post("addIgnoredTiles/", ev1, "C2R1"));
             string q1 = Drop("J", "q1.jpg", "#E02020");
             WaitFor(() => Files("J", "digital").Length == 1, "the tile");
@@ -178,15 +181,15 @@ namespace MosaicManagerServer.Tests
             // 1x40 grid, background k made by the tile C1Rk: C1R10..C1R19 look like C1R1, iterations 20..40 like 2, 3, 4.
             string ev = NewEvent("R", 1, 40), folder = Dir("R");
             ServerFixture.Jpeg(Path.Combine(folder, Constants.backgroundFileName), "#FFFFFF", 4, 160);
-            for (int k = 1; k <= 40; k++)
-                ServerFixture.Jpeg(Path.Combine(folder, "digital", "Background_C1R" + k + "_" + k + ".jpg"), "#202020", 4, 160);
+            for (int k = 1; k <= 40; k++) // the one of C1R3 in capitals
+                ServerFixture.Jpeg(Path.Combine(folder, "digital", "Background_C1R" + k + "_" + k + (k == 3 ? ".JPG" : ".jpg")), "#202020", 4, 160);
             foreach (var ext in new[] { ".jpg", ".WT" }) File.WriteAllText(Path.Combine(folder, "Tiles", "C1R1" + ext), "x");
             File.WriteAllText(Path.Combine(folder, "Tiles", "C1R1.txt"), Drop("R", "p.jpg", "#E02020"));
 
             server.Post("delete/", "C1R1.jpg", Path.Combine(folder, "Tiles"), ev);
             Assert.Empty(Files("R", "Tiles"));
             Assert.False(File.Exists(Path.Combine(folder, "p.jpg")));
-            Assert.Equal(Enumerable.Range(2, 39).Select(k => "Background_C1R" + k + "_" + (k - 1) + ".jpg").OrderBy(f => f, StringComparer.Ordinal), Files("R", "digital"));
+            Assert.Equal(Enumerable.Range(2, 39).Select(k => "Background_C1R" + k + "_" + (k - 1) + (k == 3 ? ".JPG" : ".jpg")).OrderBy(f => f, StringComparer.Ordinal), Files("R", "digital"));
             using (var last = new MagickImage(Path.Combine(folder, "digital", "Background_C1R40_39.jpg")))
                 Assert.True(last.GetPixels().GetPixel(1, 1).GetChannel(0) > 200); // the cell C1R1 is background again
         }

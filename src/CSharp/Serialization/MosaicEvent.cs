@@ -164,7 +164,8 @@ namespace Serialization
             string secondaryFolder4 = ExtractFromJSON(ref JSON, ", SecondaryFolder4=", ", SecondaryFolder5=");
             string secondaryFolder5 = ExtractFromJSON(ref JSON, ", SecondaryFolder5=", ", IsItLongRun=");
             string isItLongRun = ExtractFromJSON(ref JSON, ", IsItLongRun=", ", TheIndividual=");
-            string individual = ExtractFromJSON(ref JSON, ", TheIndividual=", "}");
+            JSON = ReplaceFirstOccurence(JSON, ", TheIndividual=", "");
+            string individual = JSON.Substring(0, Math.Max(0, JSON.LastIndexOf("}")));
 
             int columns = 0;
             try
@@ -256,19 +257,19 @@ namespace Serialization
             {
 
             }
-            int paperWidth = 0;
+            double paperWidth = 0;
             try
             {
-                paperWidth = int.Parse(paperWidthString);
+                paperWidth = double.Parse(paperWidthString);
             }
             catch
             {
 
             }
-            int paperHeight = 0;
+            double paperHeight = 0;
             try
             {
-                paperHeight = int.Parse(paperHeightString);
+                paperHeight = double.Parse(paperHeightString);
             }
             catch
             {

@@ -44,6 +44,7 @@ namespace MosaicManagerServer
             if (!Directory.Exists(TilesPath))
             {
                 Directory.CreateDirectory(TilesPath);
+                scrutinizeDirectoryToSetCrops();
             }
             else
             {
@@ -172,9 +173,9 @@ namespace MosaicManagerServer
             if (filesS.Length > 0)
             {
                 resultFile = filesS.OrderByDescending(f => f.LastWriteTime).First();
+                string fileToOverride = System.IO.Path.Combine(dirS.FullName, System.IO.Path.GetFileNameWithoutExtension(resultFile.FullName) + ".newstep.jpg");
+                File.Copy(whereIsSimulation, fileToOverride);
             }
-            string fileToOverride = System.IO.Path.Combine(dirS.FullName, System.IO.Path.GetFileNameWithoutExtension(resultFile.FullName) + ".newstep.jpg");
-            File.Copy(whereIsSimulation, fileToOverride);
         }
 
         public static void ResizeCrops(int newCoNum, int newRoNum)
@@ -683,8 +684,11 @@ namespace MosaicManagerServer
                                     if (this.AreTheyAllGenerated())
                                     {
                                         Console.WriteLine("C'est termine en fin de tuile.");
-                                        this.stopWatching();
-                                        theEventIsCompleted();
+                                        if (!SendResponse.LongRun)
+                                        {
+                                            this.stopWatching();
+                                        }
+                                        theEventIsCompleted(this);
                                     }
                                     return "done";
                                 }

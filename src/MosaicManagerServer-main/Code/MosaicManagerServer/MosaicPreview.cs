@@ -138,7 +138,7 @@ namespace MosaicManagerServer
         /// <summary>
         /// Vérifie que le chemin reste dans son dossier de base.
         /// </summary>
-        private static void ensureInside(string baseFolder, string path)
+        internal static void ensureInside(string baseFolder, string path)
         {
             string root = Path.GetFullPath(Path.Combine(baseFolder, "."));
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))

@@ -276,7 +276,7 @@ namespace MosaicManagerServer
                 {
                     File.Delete(result);
                 }
-                Base.Write(result);
+                (Base ?? Simulation).Write(result);
                 return result;
             }
             this.Dispose();
@@ -324,7 +324,7 @@ namespace MosaicManagerServer
 
             FileInfo[] availableFiles = dinfo.GetFiles("*.jpg");
             int numberFileIndic = 0;
-            for (int index = 0; index <= currentSize; index++)
+            for (int index = 0; index <= currentSize && availableFiles.Length > 0; index++)
             {
                 FileInfo file = availableFiles[numberFileIndic];
                 string TruePath = File.ReadAllText(Path.Combine(file.DirectoryName, Path.GetFileNameWithoutExtension(file.Name) + ".txt"));
@@ -333,7 +333,7 @@ namespace MosaicManagerServer
                 nextFileInAvailable(availableFiles, ref numberFileIndic);
             }
 
-            for (int index = 0; index <= currentSize - 1; index++)
+            for (int index = 0; index <= currentSize - 1 && availableFiles.Length > 0; index++)
             {
                 FileInfo file = availableFiles[numberFileIndic];
                 string TruePath = File.ReadAllText(Path.Combine(file.DirectoryName, Path.GetFileNameWithoutExtension(file.Name) + ".txt"));
@@ -348,7 +348,7 @@ namespace MosaicManagerServer
             {
                 File.Delete(result);
             }
-            Base.Write(result);
+            (Base ?? Simulation).Write(result);
 
             this.Dispose();
             return result;

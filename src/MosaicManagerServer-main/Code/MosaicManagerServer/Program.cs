@@ -55,6 +55,7 @@ namespace MosaicManagerServer
 				}
 			};
 			process1.Start();
+			process1.WaitForExit();
 		}
 
 		private static bool IsAdministrator()

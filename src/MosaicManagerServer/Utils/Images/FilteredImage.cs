@@ -719,9 +719,9 @@ namespace MosaicManagerServer
             Marshal.Copy(Scan0, bytes, 0, bytes.Length);
             for (int x = 0; x < bytes.Length; x += 4)
             {
-                bytes[x] = (bytes[x] + adjustment > 255) ? (byte)255 : (byte)(bytes[x] + adjustment);
-                bytes[x + 1] = (bytes[x + 1] + adjustment > 255) ? (byte)255 : (byte)(bytes[x + 1] + adjustment);
-                bytes[x + 2] = (bytes[x + 2] + adjustment > 255) ? (byte)255 : (byte)(bytes[x + 2] + adjustment);
+                bytes[x] = (bytes[x] + adjustment > 255) ? (byte)255 : (bytes[x] + adjustment < 0) ? (byte)0 : (byte)(bytes[x] + adjustment);
+                bytes[x + 1] = (bytes[x + 1] + adjustment > 255) ? (byte)255 : (bytes[x + 1] + adjustment < 0) ? (byte)0 : (byte)(bytes[x + 1] + adjustment);
+                bytes[x + 2] = (bytes[x + 2] + adjustment > 255) ? (byte)255 : (bytes[x + 2] + adjustment < 0) ? (byte)0 : (byte)(bytes[x + 2] + adjustment);
             }
 
             Marshal.Copy(bytes, 0, Scan0, bytes.Length);
@@ -796,6 +796,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -839,6 +841,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -889,6 +893,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -935,6 +941,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -980,6 +988,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1015,6 +1025,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1050,6 +1062,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1084,6 +1098,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1141,6 +1157,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1199,6 +1217,7 @@ namespace MosaicManagerServer
 
                 bmpNew.UnlockBits(bmpData);
                 bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1257,6 +1276,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1291,6 +1312,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1326,6 +1349,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1361,6 +1386,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1412,6 +1439,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1447,6 +1476,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1480,6 +1511,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1515,6 +1548,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1549,6 +1584,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1582,6 +1619,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1616,6 +1655,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1650,6 +1691,8 @@ namespace MosaicManagerServer
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 
@@ -1852,6 +1895,8 @@ namespace MosaicManagerServer
             Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
             bmpNew.UnlockBits(bmpData);
+            bmpNew2.UnlockBits(bmpData2);
+            bmpNew2.Dispose();
             bmpData = null;
             bytes = null;
 
@@ -1933,6 +1978,8 @@ namespace MosaicManagerServer
             Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
             bmpNew.UnlockBits(bmpData);
+            bmpNew2.UnlockBits(bmpData2);
+            bmpNew2.Dispose();
             bmpData = null;
             bytes = null;
 
@@ -1979,6 +2026,7 @@ namespace MosaicManagerServer
 
             bmpNew.UnlockBits(bmpData);
             bmpNew2.UnlockBits(bmpData2);
+            bmpNew2.Dispose();
             bmpData = null;
             bytes = null;
 
@@ -2011,6 +2059,11 @@ namespace MosaicManagerServer
             masque.Composite(maskColor, CompositeOperator.Multiply);
             photo2.Composite(toInvert, CompositeOperator.Multiply);
             masque.Composite(photo2, CompositeOperator.Plus);
+            photo2.Dispose();
+            masqueAlpha.Dispose();
+            altOutput.Dispose();
+            maskColor.Dispose();
+            toInvert.Dispose();
             return masque;
         }
 
@@ -2063,6 +2116,8 @@ namespace MosaicManagerServer
             bmpNew.UnlockBits(bmpData);
             bmpNew2.UnlockBits(bmpData2);
             bmpNew3.UnlockBits(bmpData3);
+            bmpNew2.Dispose();
+            bmpNew3.Dispose();
             bmpData = null;
             bytes = null;
 
@@ -2102,6 +2157,9 @@ namespace MosaicManagerServer
             Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
             bmpNew.UnlockBits(bmpData);
+            bmpNew2.UnlockBits(bmpData2);
+            bmpNew2.Dispose();
+            backgroundImage.Dispose();
             bmpData = null;
             bytes = null;
 
@@ -2145,7 +2203,7 @@ namespace MosaicManagerServer
 
                     myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
-                    bytes[x] = (byte)((((bytesTemp[x] * othOpacityLevel) + (bytes2[x] * myOpacityLevel)) / 255.0));
+                    bytes[x] = (byte)((((bytes[x] * othOpacityLevel) + (bytes2[x] * myOpacityLevel)) / 255.0));
 
 
 
@@ -2157,7 +2215,7 @@ namespace MosaicManagerServer
                     }
                     else
                     {
-                        bytes[x + 1] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 1] - 128.0)) * (255.0 - bytes[x]) / 255.0);
+                        bytes[x + 1] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 1] - 128.0)) * (255.0 - bytes[x + 1]) / 255.0);
                     }
                     myOpacityLevel = (double)(pp1) * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
@@ -2165,7 +2223,7 @@ namespace MosaicManagerServer
 
                     myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
-                    bytes[x + 1] = (byte)((((bytesTemp[x + 1] * othOpacityLevel) + (bytes2[x + 1] * myOpacityLevel)) / 255.0));
+                    bytes[x + 1] = (byte)((((bytes[x + 1] * othOpacityLevel) + (bytes2[x + 1] * myOpacityLevel)) / 255.0));
 
 
 
@@ -2177,7 +2235,7 @@ namespace MosaicManagerServer
                     }
                     else
                     {
-                        bytes[x + 2] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 2] - 128.0)) * (255.0 - bytes[x]) / 255.0);
+                        bytes[x + 2] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 2] - 128.0)) * (255.0 - bytes[x + 2]) / 255.0);
                     }
                     myOpacityLevel = (double)(pp1) * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
@@ -2185,12 +2243,14 @@ namespace MosaicManagerServer
 
                     myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
-                    bytes[x + 2] = (byte)((((bytesTemp[x + 2] * othOpacityLevel) + (bytes2[x + 2] * myOpacityLevel)) / 255.0));
+                    bytes[x + 2] = (byte)((((bytes[x + 2] * othOpacityLevel) + (bytes2[x + 2] * myOpacityLevel)) / 255.0));
                 }
 
                 Marshal.Copy(bytes, 0, Scan0, bytes.Length);
 
                 bmpNew.UnlockBits(bmpData);
+                bmpNew2.UnlockBits(bmpData2);
+                bmpNew2.Dispose();
                 bmpData = null;
                 bytes = null;
 

@@ -22,6 +22,11 @@ namespace MosaicManagerServer {
         public static bool CanAddAStep { get; set; } = true;
 
         /// <summary>
+        /// Only one thread at a time appends a step to the file or rewrites it.
+        /// </summary>
+        private static readonly object fileLock = new object();
+
+        /// <summary>
         /// This method adds a new tile to the file.
         /// </summary>
         /// <param name="nameOfEvent">The event's name.</param>
@@ -29,15 +34,17 @@ namespace MosaicManagerServer {
         /// <param name="Row">The row of the tile to add.</param>
         public static void addANewStepToUpload(string nameOfEvent, int Column, int Row) {
             while(!CanAddAStep) Thread.Sleep(10);
-            try {
-                FileStream fs = new FileStream(Path.Combine(Constants.mosaicDirectory, nameOfEvent, nameOfFile), FileMode.Append, FileAccess.Write, FileShare.Read);
-                StreamWriter r = new StreamWriter(fs);
-                string newLine = string.Format(Constants.NameFormat, Column, Row);
-                r.WriteLine(newLine);
-                r.Dispose();
-                fs.Dispose();
-            } catch(Exception ex) {
-                _ = ex.Message;
+            lock(fileLock) {
+                try {
+                    FileStream fs = new FileStream(Path.Combine(Constants.mosaicDirectory, nameOfEvent, nameOfFile), FileMode.Append, FileAccess.Write, FileShare.Read);
+                    StreamWriter r = new StreamWriter(fs);
+                    string newLine = string.Format(Constants.NameFormat, Column, Row);
+                    r.WriteLine(newLine);
+                    r.Dispose();
+                    fs.Dispose();
+                } catch(Exception ex) {
+                    _ = ex.Message;
+                }
             }
         }
 
@@ -87,16 +94,18 @@ namespace MosaicManagerServer {
         /// <param name="nameOfEvent">The event's name.</param>
         /// <param name="step">The step to erase.</param>
         public static void eraseStep(string nameOfEvent, string step) {
-            try {
-                CanAddAStep = false;
-                string path = Path.Combine(Constants.mosaicDirectory, nameOfEvent, nameOfFile);
-                string[] lines = File.ReadAllLines(path);
-                int index = Array.IndexOf(lines, step);
-                File.WriteAllLines(path, lines.Skip(index + 1));
-                CanAddAStep = true;
-            } catch(Exception ex) {
-                _ = ex.Message;
-                CanAddAStep = true;
+            lock(fileLock) {
+                try {
+                    CanAddAStep = false;
+                    string path = Path.Combine(Constants.mosaicDirectory, nameOfEvent, nameOfFile);
+                    string[] lines = File.ReadAllLines(path);
+                    int index = Array.IndexOf(lines, step);
+                    File.WriteAllLines(path, lines.Where((line, i) => i != index));
+                    CanAddAStep = true;
+                } catch(Exception ex) {
+                    _ = ex.Message;
+                    CanAddAStep = true;
+                }
             }
         }
 
@@ -191,7 +200,7 @@ namespace MosaicManagerServer {
                         var finalText = JsonConvert.SerializeObject(JSonSchema);
                         File.WriteAllText(pathOfJSon, finalText);
                         var nameOfFile1 = Path.GetFileName(pathOfJSon).Replace(CR + "_", "");
-                        AmazonS3Uploader.UploadFileWithBucket("soft-mosaic-remote", "MosaicManager/" + SendResponse.UniqueID + "/" + nameOfEvent + "/" + nameOfFile1, pathOfJSon);
+                        ok = AmazonS3Uploader.UploadFileWithBucket("soft-mosaic-remote", "MosaicManager/" + SendResponse.UniqueID + "/" + nameOfEvent + "/" + nameOfFile1, pathOfJSon).Item1;
                     }
 
                     return ok;
