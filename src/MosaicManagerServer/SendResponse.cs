@@ -2793,7 +2793,7 @@ namespace MosaicManagerServer
                                     var indexOfJson = all.IndexOf("{");
                                     var lastIndexOfJson = all.LastIndexOf("}");
 
-                                    var dontKnowJson = true;
+                                    var jsonRecovered = true;
                                     if (lastIndexOfJson != -1 && indexOfJson != -1)
                                     {
                                         var jsonString = all.Substring(indexOfJson, lastIndexOfJson - indexOfJson + 1);
@@ -2813,22 +2813,22 @@ namespace MosaicManagerServer
                                                 }
                                                 else
                                                 {
-                                                    dontKnowJson = false;
+                                                    jsonRecovered = false;
                                                 }
                                             }
                                             catch (Exception)
                                             {
-                                                dontKnowJson = false;
+                                                jsonRecovered = false;
                                             }
                                         }
 
                                     }
                                     else
                                     {
-                                        dontKnowJson = false;
+                                        jsonRecovered = false;
                                     }
                                     //if not except if a JSON event save
-                                    if (!dontKnowJson)
+                                    if (!jsonRecovered)
                                     {
                                         var digitalFolder = Path.Combine(Constants.mosaicDirectory, tempDir.Name, Constants.digitalDirectory);
                                         bool isDigitalEvent = false;
