@@ -3329,9 +3329,9 @@ namespace MosaicManagerServer
                 name = name.Replace(Path.GetFileNameWithoutExtension(locPath) + "_", string.Empty);
                 var firstIndex = name.IndexOf('_');
                 if (firstIndex == -1) return (false, (string.Empty, string.Empty));
-                var col = name.Substring(0, firstIndex);
-                var row = name.Substring(firstIndex + 1);
-                return (true, (col, row));
+                var tile = name.Substring(0, firstIndex);
+                var rank = name.Substring(firstIndex + 1);
+                return (true, (tile, rank));
             }
             else if (TheEvent != null)
             {
@@ -3340,9 +3340,9 @@ namespace MosaicManagerServer
                 name = name.Replace(Path.GetFileNameWithoutExtension(TheEvent.Background) + "_", string.Empty);
                 var firstIndex = name.IndexOf('_');
                 if (firstIndex == -1) return (false, (string.Empty, string.Empty));
-                var col = name.Substring(0, firstIndex);
-                var row = name.Substring(firstIndex + 1);
-                return (true, (col, row));
+                var tile = name.Substring(0, firstIndex);
+                var rank = name.Substring(firstIndex + 1);
+                return (true, (tile, rank));
             }
             else return (false, (string.Empty, string.Empty));
         }
