@@ -3207,10 +3207,10 @@ namespace MosaicManagerServer
                     else
                     {
                         var name = WebUtility.UrlDecode(param[0]);
-                        var bigPath = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.tilesDirectory);
+                        var tilesPath = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.tilesDirectory);
                         var digitalPath = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.digitalDirectory);
-                        var locTile = Path.Combine(bigPath, name + ".WT");
-                        var locSource = Path.Combine(bigPath, name + ".txt");
+                        var locTile = Path.Combine(tilesPath, name + ".WT");
+                        var locSource = Path.Combine(tilesPath, name + ".txt");
                         if (File.Exists(locTile) && File.Exists(locSource))
                         {
                             TileInformation res = new TileInformation
@@ -3253,10 +3253,10 @@ namespace MosaicManagerServer
                 {
                     var whichEvent = WebUtility.UrlDecode(param[0]);
                     var name = WebUtility.UrlDecode(param[1]);
-                    var bigPath = Path.Combine(Constants.mosaicDirectory, whichEvent, Constants.tilesDirectory);
+                    var tilesPath = Path.Combine(Constants.mosaicDirectory, whichEvent, Constants.tilesDirectory);
                     var digitalPath = Path.Combine(Constants.mosaicDirectory, whichEvent, Constants.digitalDirectory);
-                    var locTile = Path.Combine(bigPath, name + ".WT");
-                    var locSource = Path.Combine(bigPath, name + ".txt");
+                    var locTile = Path.Combine(tilesPath, name + ".WT");
+                    var locSource = Path.Combine(tilesPath, name + ".txt");
                     if (File.Exists(locTile) && File.Exists(locSource))
                     {
                         TileInformation res = new TileInformation
