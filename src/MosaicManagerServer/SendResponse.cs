@@ -2396,9 +2396,9 @@ namespace MosaicManagerServer
         private static string iWillInitializeDrivesForDownloader()
         {
             var list = string.Empty;
-            foreach (DriveInfo drives in System.IO.DriveInfo.GetDrives())
+            foreach (DriveInfo drive in System.IO.DriveInfo.GetDrives())
             {
-                list = list + " " + drives.Name;
+                list = list + " " + drive.Name;
             }
             SearchForDrives.running = false;
             SearchForDrives.AlreadyKnownDrives = list;
