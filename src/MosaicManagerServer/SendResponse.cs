@@ -3178,9 +3178,9 @@ namespace MosaicManagerServer
                 var name = WebUtility.UrlDecode(param[0]);
                 var path = WebUtility.UrlDecode(param[1]);
 
-                var done = AmazonS3Uploader.UploadFile(UniqueID + "/" + name + "/" + Path.GetFileName(path), path);
-                if (done.Item1) result = "done";
-                else result = done.Item2;
+                var uploadResult = AmazonS3Uploader.UploadFile(UniqueID + "/" + name + "/" + Path.GetFileName(path), path);
+                if (uploadResult.Item1) result = "done";
+                else result = uploadResult.Item2;
             }
 
             return result;
