@@ -5219,25 +5219,25 @@ namespace MosaicManagerServer
             {
                 '&'
             };
-            string[] array = parametres.Split(tokenToSplit);
-            string[] array2 = new string[array.Length];
-            for (int i = 0; i < array.Length; i++)
+            string[] pairs = parametres.Split(tokenToSplit);
+            string[] values = new string[pairs.Length];
+            for (int i = 0; i < pairs.Length; i++)
             {
                 char[] tokenToSplit2 = new char[]
                     {
                     '='
                     };
-                string[] array3 = array[i].Split(tokenToSplit2);
-                if (array3.Length == 2)
+                string[] nameAndValue = pairs[i].Split(tokenToSplit2);
+                if (nameAndValue.Length == 2)
                 {
-                    array2[i] = array3[1];
+                    values[i] = nameAndValue[1];
                 }
                 else
                 {
-                    array2[i] = string.Empty;
+                    values[i] = string.Empty;
                 }
             }
-            return array2;
+            return values;
         }
     }
 }
