@@ -4455,7 +4455,7 @@ namespace MosaicManagerServer
             }
             return res;
         }
-        public static string iWillTryToCopyBackgroundForLongRun(string overlay)
+        public static string iWillTryToCopyBackgroundForLongRun(string background)
         {
             var res = "done";
             try
@@ -4465,7 +4465,7 @@ namespace MosaicManagerServer
                 if (stream != null)
                 {
                     MagickImage sampleImage = new MagickImage(stream);
-                    sampleImage.Write(overlay, MagickFormat.Jpeg);
+                    sampleImage.Write(background, MagickFormat.Jpeg);
                     sampleImage.Dispose();
                 }
             }
@@ -4476,7 +4476,7 @@ namespace MosaicManagerServer
             return res;
         }
 
-        public static string iWillTryToCopyBackground(string overlay)
+        public static string iWillTryToCopyBackground(string background)
         {
             var res = "done";
             try
@@ -4486,7 +4486,7 @@ namespace MosaicManagerServer
                 if (stream != null)
                 {
                     MagickImage sampleImage = new MagickImage(stream);
-                    sampleImage.Write(overlay, MagickFormat.Jpeg);
+                    sampleImage.Write(background, MagickFormat.Jpeg);
                     sampleImage.Dispose();
                 }
             }
