@@ -3701,7 +3701,7 @@ namespace MosaicManagerServer
                         var tilePath = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.tilesDirectory);
                         var directory = new DirectoryInfo(tilePath);
                         FileInfo[] files = directory.GetFiles("*.txt");
-                        var res2 = new List<TileAndBackgroundFromImage>();
+                        var steps = new List<TileAndBackgroundFromImage>();
                         var tileName = string.Empty;
                         var original = string.Empty;
                         foreach (FileInfo file in files)
@@ -3715,21 +3715,21 @@ namespace MosaicManagerServer
                                 FileInfo[] files2 = directory2.GetFiles("*" + tileWithoutExtension + "_*.jpg");
                                 if (files2.Length > 0)
                                 {
-                                    var formdata = FolderWatcher.extractColumnAndRowFromName(tileWithoutExtension);
-                                    if (formdata.Item1)
+                                    var columnAndRow = FolderWatcher.extractColumnAndRowFromName(tileWithoutExtension);
+                                    if (columnAndRow.Item1)
                                     {
                                         var res = new TileAndBackgroundFromImage
                                         {
                                             SourceFullPath = source,
                                             TileFullPath = Path.Combine(tilePath, tileWithoutExtension + ".WT"),
                                             BackgroundFullPath = files2[0].FullName,
-                                            Column = formdata.Item2.Item1 + 1,
-                                            Row = formdata.Item2.Item2 + 1,
+                                            Column = columnAndRow.Item2.Item1 + 1,
+                                            Row = columnAndRow.Item2.Item2 + 1,
                                             BackgroundURL = getURLWithName(files2[0].Name, true, false, false, false, false),
                                             TileURL = getURLWithName(tileWithoutExtension + "_" + getMD5(tileFullPath) + ".jpg", false, true, false, false, false),
                                             SourceURL = getURLWithName(tileWithoutExtension + "_" + getMD5(source) + ".jpg", false, false, true, false, false)
                                         };
-                                        res2.Add(res);
+                                        steps.Add(res);
 
                                         tileName = tileWithoutExtension;
                                         original = file.FullName;
@@ -3739,17 +3739,17 @@ namespace MosaicManagerServer
                             }
                         }
 
-                        if (res2.Count > 0)
+                        if (steps.Count > 0)
                         {
                             var final = new AWSURLsAndLocalPathsFromImage();
                             final.ImageURL = getURLWithName(tileName + "_" + getMD5(original), false, false, true, false, false);
-                            final.StepsFromImage = res2;
+                            final.StepsFromImage = steps;
 
 
                             data = new GenericAnswer<Object>
                             {
                                 Status = "success",
-                                Response = res2
+                                Response = steps
                             };
                         }
                         else
@@ -4114,8 +4114,8 @@ namespace MosaicManagerServer
                 try
                 {
                     DirectoryInfo directory = new DirectoryInfo(WebUtility.UrlDecode(param[0]));
-                    var tilesLeft = directory.GetFiles().Where(file => file.Extension.Equals(".jpg")).Count();
-                    result = tilesLeft.ToString();
+                    var createdTiles = directory.GetFiles().Where(file => file.Extension.Equals(".jpg")).Count();
+                    result = createdTiles.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -4817,10 +4817,10 @@ namespace MosaicManagerServer
                     var res = files.Where(file => file.Name.Contains("_" + Path.GetFileNameWithoutExtension(name) + "_")).First();
                     if (res != null)
                     {
-                        var newIt = getIteration(res.Name);
+                        var deletedIteration = getIteration(res.Name);
                         var lastBackground = files.OrderByDescending(f => f.LastWriteTime).First();
                         var itOfTheLast = getIteration(lastBackground.Name);
-                        var notVisibleIteration = newIt + 1;
+                        var notVisibleIteration = deletedIteration + 1;
                         File.Delete(res.FullName);
                         Console.WriteLine("On supprime : " + res.Name);
 
