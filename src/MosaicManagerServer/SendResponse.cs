@@ -3927,10 +3927,6 @@ namespace MosaicManagerServer
 
         public static bool isFileACMYKJpeg(System.Drawing.Image image)
         {
-            var rawFormat = image.RawFormat;
-
-
-            Type type = rawFormat.GetType();
             var flags = (ImageFlags)Enum.Parse(typeof(ImageFlags), image.Flags.ToString());
             if (flags.ToString().ToLower().IndexOf("ycck") == -1)
             {
@@ -3941,7 +3937,7 @@ namespace MosaicManagerServer
                     var isYCCK = image.Flags & (int)ImageFlags.ColorSpaceYcck;
                     IsCMYKImage = isCMYK > 0 || isYCCK > 0;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
                 return IsCMYKImage;
