@@ -3701,7 +3701,7 @@ namespace MosaicManagerServer
                         var tilePath = Path.Combine(Constants.mosaicDirectory, TheEvent.Name, Constants.tilesDirectory);
                         var directory = new DirectoryInfo(tilePath);
                         FileInfo[] files = directory.GetFiles("*.txt");
-                        var res2 = new List<TileAndBackgroundFromImage>();
+                        var steps = new List<TileAndBackgroundFromImage>();
                         var tileName = string.Empty;
                         var original = string.Empty;
                         foreach (FileInfo file in files)
@@ -3715,21 +3715,21 @@ namespace MosaicManagerServer
                                 FileInfo[] files2 = directory2.GetFiles("*" + tileWithoutExtension + "_*.jpg");
                                 if (files2.Length > 0)
                                 {
-                                    var formdata = FolderWatcher.extractColumnAndRowFromName(tileWithoutExtension);
-                                    if (formdata.Item1)
+                                    var columnAndRow = FolderWatcher.extractColumnAndRowFromName(tileWithoutExtension);
+                                    if (columnAndRow.Item1)
                                     {
                                         var res = new TileAndBackgroundFromImage
                                         {
                                             SourceFullPath = source,
                                             TileFullPath = Path.Combine(tilePath, tileWithoutExtension + ".WT"),
                                             BackgroundFullPath = files2[0].FullName,
-                                            Column = formdata.Item2.Item1 + 1,
-                                            Row = formdata.Item2.Item2 + 1,
+                                            Column = columnAndRow.Item2.Item1 + 1,
+                                            Row = columnAndRow.Item2.Item2 + 1,
                                             BackgroundURL = getURLWithName(files2[0].Name, true, false, false, false, false),
                                             TileURL = getURLWithName(tileWithoutExtension + "_" + getMD5(tileFullPath) + ".jpg", false, true, false, false, false),
                                             SourceURL = getURLWithName(tileWithoutExtension + "_" + getMD5(source) + ".jpg", false, false, true, false, false)
                                         };
-                                        res2.Add(res);
+                                        steps.Add(res);
 
                                         tileName = tileWithoutExtension;
                                         original = file.FullName;
@@ -3739,17 +3739,17 @@ namespace MosaicManagerServer
                             }
                         }
 
-                        if (res2.Count > 0)
+                        if (steps.Count > 0)
                         {
                             var final = new AWSURLsAndLocalPathsFromImage();
                             final.ImageURL = getURLWithName(tileName + "_" + getMD5(original), false, false, true, false, false);
-                            final.StepsFromImage = res2;
+                            final.StepsFromImage = steps;
 
 
                             data = new GenericAnswer<Object>
                             {
                                 Status = "success",
-                                Response = res2
+                                Response = steps
                             };
                         }
                         else
@@ -3927,10 +3927,6 @@ namespace MosaicManagerServer
 
         public static bool isFileACMYKJpeg(System.Drawing.Image image)
         {
-            var rawFormat = image.RawFormat;
-
-
-            Type type = rawFormat.GetType();
             var flags = (ImageFlags)Enum.Parse(typeof(ImageFlags), image.Flags.ToString());
             if (flags.ToString().ToLower().IndexOf("ycck") == -1)
             {
@@ -3941,7 +3937,7 @@ namespace MosaicManagerServer
                     var isYCCK = image.Flags & (int)ImageFlags.ColorSpaceYcck;
                     IsCMYKImage = isCMYK > 0 || isYCCK > 0;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
                 return IsCMYKImage;
@@ -4114,8 +4110,8 @@ namespace MosaicManagerServer
                 try
                 {
                     DirectoryInfo directory = new DirectoryInfo(WebUtility.UrlDecode(param[0]));
-                    var tilesLeft = directory.GetFiles().Where(file => file.Extension.Equals(".jpg")).Count();
-                    result = tilesLeft.ToString();
+                    var createdTiles = directory.GetFiles().Where(file => file.Extension.Equals(".jpg")).Count();
+                    result = createdTiles.ToString();
                 }
                 catch (Exception ex)
                 {
@@ -4455,7 +4451,7 @@ namespace MosaicManagerServer
             }
             return res;
         }
-        public static string iWillTryToCopyBackgroundForLongRun(string overlay)
+        public static string iWillTryToCopyBackgroundForLongRun(string background)
         {
             var res = "done";
             try
@@ -4465,7 +4461,7 @@ namespace MosaicManagerServer
                 if (stream != null)
                 {
                     MagickImage sampleImage = new MagickImage(stream);
-                    sampleImage.Write(overlay, MagickFormat.Jpeg);
+                    sampleImage.Write(background, MagickFormat.Jpeg);
                     sampleImage.Dispose();
                 }
             }
@@ -4476,7 +4472,7 @@ namespace MosaicManagerServer
             return res;
         }
 
-        public static string iWillTryToCopyBackground(string overlay)
+        public static string iWillTryToCopyBackground(string background)
         {
             var res = "done";
             try
@@ -4486,7 +4482,7 @@ namespace MosaicManagerServer
                 if (stream != null)
                 {
                     MagickImage sampleImage = new MagickImage(stream);
-                    sampleImage.Write(overlay, MagickFormat.Jpeg);
+                    sampleImage.Write(background, MagickFormat.Jpeg);
                     sampleImage.Dispose();
                 }
             }
@@ -4817,10 +4813,10 @@ namespace MosaicManagerServer
                     var res = files.Where(file => file.Name.Contains("_" + Path.GetFileNameWithoutExtension(name) + "_")).First();
                     if (res != null)
                     {
-                        var newIt = getIteration(res.Name);
+                        var deletedIteration = getIteration(res.Name);
                         var lastBackground = files.OrderByDescending(f => f.LastWriteTime).First();
                         var itOfTheLast = getIteration(lastBackground.Name);
-                        var notVisibleIteration = newIt + 1;
+                        var notVisibleIteration = deletedIteration + 1;
                         File.Delete(res.FullName);
                         Console.WriteLine("On supprime : " + res.Name);
 
@@ -5219,25 +5215,25 @@ namespace MosaicManagerServer
             {
                 '&'
             };
-            string[] array = parametres.Split(tokenToSplit);
-            string[] array2 = new string[array.Length];
-            for (int i = 0; i < array.Length; i++)
+            string[] pairs = parametres.Split(tokenToSplit);
+            string[] values = new string[pairs.Length];
+            for (int i = 0; i < pairs.Length; i++)
             {
                 char[] tokenToSplit2 = new char[]
                     {
                     '='
                     };
-                string[] array3 = array[i].Split(tokenToSplit2);
-                if (array3.Length == 2)
+                string[] nameAndValue = pairs[i].Split(tokenToSplit2);
+                if (nameAndValue.Length == 2)
                 {
-                    array2[i] = array3[1];
+                    values[i] = nameAndValue[1];
                 }
                 else
                 {
-                    array2[i] = string.Empty;
+                    values[i] = string.Empty;
                 }
             }
-            return array2;
+            return values;
         }
     }
 }
