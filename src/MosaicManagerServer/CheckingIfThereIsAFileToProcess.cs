@@ -24,10 +24,8 @@ namespace MosaicManagerServer
             IsRunning = true;
             while (IsRunning && generation == Generation)
             {
-                Boolean man = false;
                 (bool Val, FileToProcess toPro) = Watcher.TellsIfThereIsAFile();
-                man = Val;
-                if (!man)
+                if (!Val)
                 {
                     Task.Delay(1000).Wait();
                 }
