@@ -24,14 +24,14 @@ namespace MosaicManagerServer
             IsRunning = true;
             while (IsRunning && generation == Generation)
             {
-                (bool Val, FileToProcess toPro) = Watcher.TellsIfThereIsAFile();
-                if (!Val)
+                (bool thereIsAFile, FileToProcess fileToProcess) = Watcher.TellsIfThereIsAFile();
+                if (!thereIsAFile)
                 {
                     Task.Delay(1000).Wait();
                 }
                 else
                 {
-                    Watcher.processingFile(toPro);
+                    Watcher.processingFile(fileToProcess);
                 }
             }
         }
