@@ -38,11 +38,11 @@ namespace MosaicManagerServer
                 try
                 {
                     string destinationFile = Path.Combine(ToPath, e.Name);
-                    string nameof = e.Name;
+                    string destinationName = e.Name;
                     while (File.Exists(destinationFile))
                     {
-                        nameof = Path.GetFileNameWithoutExtension(nameof) + "x" + Path.GetExtension(nameof);
-                        destinationFile = Path.Combine(ToPath, nameof);
+                        destinationName = Path.GetFileNameWithoutExtension(destinationName) + "x" + Path.GetExtension(destinationName);
+                        destinationFile = Path.Combine(ToPath, destinationName);
                     }
                     Console.WriteLine("Waiting for file to be ready");
                     int i = 1;
@@ -68,11 +68,11 @@ namespace MosaicManagerServer
                 try
                 {
                     string destinationFile = Path.Combine(ToPath, e.Name);
-                    string nameof = e.Name;
+                    string destinationName = e.Name;
                     while (File.Exists(destinationFile))
                     {
-                        nameof = Path.GetFileNameWithoutExtension(nameof) + "x" + Path.GetExtension(nameof);
-                        destinationFile = Path.Combine(ToPath, nameof);
+                        destinationName = Path.GetFileNameWithoutExtension(destinationName) + "x" + Path.GetExtension(destinationName);
+                        destinationFile = Path.Combine(ToPath, destinationName);
                     }
                     Console.WriteLine("Waiting for file to be ready");
                     int i = 1;
