@@ -55,12 +55,12 @@ namespace MosaicManagerServer
             return croppedImage;
         }
 
-        public static void iWillCleanTheBackgrounds(string TileName)
+        public static void iWillCleanTheBackgrounds(string tileName)
         {
             if (CleanPartOfBackground != null)
             {
                 (bool ok, (int column, int row) thatMosaicPartColumnRow)
-                    = FolderWatcher.extractColumnAndRowFromName(TileName);
+                    = FolderWatcher.extractColumnAndRowFromName(tileName);
                 if (ok)
                 {
                     int column = thatMosaicPartColumnRow.column;
