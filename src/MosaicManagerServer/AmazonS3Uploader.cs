@@ -52,13 +52,13 @@ namespace MosaicManagerServer
                 }
                 return (false, errorMessage);
             }
-            catch (AmazonServiceException amazonS3Exception)
+            catch (AmazonServiceException amazonServiceException)
             {
-                return (false, "AmazonServiceException=" + amazonS3Exception.Message);
+                return (false, "AmazonServiceException=" + amazonServiceException.Message);
             }
-            catch (Exception amazonS3Exception)
+            catch (Exception ex)
             {
-                return (false, "Exception = " + amazonS3Exception.Message);
+                return (false, "Exception = " + ex.Message);
             }
         }
 
@@ -113,13 +113,13 @@ namespace MosaicManagerServer
                 }
                 return errorMessage;
             }
-            catch (AmazonServiceException amazonS3Exception)
+            catch (AmazonServiceException amazonServiceException)
             {
-                return "ERROR=AmazonServiceException=" + amazonS3Exception.Message;
+                return "ERROR=AmazonServiceException=" + amazonServiceException.Message;
             }
-            catch (Exception amazonS3Exception)
+            catch (Exception ex)
             {
-                return "ERROR=Exception = " + amazonS3Exception.Message;
+                return "ERROR=Exception = " + ex.Message;
             }
         }
     }
