@@ -182,9 +182,8 @@ namespace MosaicManagerServer
         {
             int[,] tmp = new int[newCoNum, newRoNum];
             int ro = Crops.GetLength(1);
-            int newRo = newRoNum;
             for (int i = Crops.GetUpperBound(0); i >= 0; i--)
-                Array.Copy(Crops, i * ro, tmp, i * newRo, ro);
+                Array.Copy(Crops, i * ro, tmp, i * newRoNum, ro);
             Crops = tmp;
         }
         private void scrutinizeDirectoryToSetCrops()
