@@ -124,9 +124,8 @@ namespace MosaicManagerServer
                     }
                     folder.Overlay = new MagickImage(SendResponse.TheEvent.Overlay);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string error = ex.Message;
                 }
             }
             else if (!File.Exists(System.IO.Path.Combine(SendResponse.AppLocalFolderPath, SendResponse.TheEvent.Name + "_Completed.txt")))
@@ -803,9 +802,8 @@ namespace MosaicManagerServer
                     picture.CopyTo(path);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string error = e.Message;
             }
         }
 

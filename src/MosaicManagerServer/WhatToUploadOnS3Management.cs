@@ -42,8 +42,7 @@ namespace MosaicManagerServer {
                     r.WriteLine(newLine);
                     r.Dispose();
                     fs.Dispose();
-                } catch(Exception ex) {
-                    _ = ex.Message;
+                } catch(Exception) {
                 }
             }
         }
@@ -102,8 +101,7 @@ namespace MosaicManagerServer {
                     int index = Array.IndexOf(lines, step);
                     File.WriteAllLines(path, lines.Where((line, i) => i != index));
                     CanAddAStep = true;
-                } catch(Exception ex) {
-                    _ = ex.Message;
+                } catch(Exception) {
                     CanAddAStep = true;
                 }
             }
@@ -204,8 +202,7 @@ namespace MosaicManagerServer {
                     }
 
                     return ok;
-                } catch(Exception ex) {
-                    _ = ex.Message;
+                } catch(Exception) {
                     return false;
                 }
             } else {

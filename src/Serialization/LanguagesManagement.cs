@@ -20,9 +20,8 @@ namespace Serialization
                 }
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var test = ex.Message;
                 return "ERROR: " + entry;
             }
         }
