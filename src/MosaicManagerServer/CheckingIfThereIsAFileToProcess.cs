@@ -24,16 +24,14 @@ namespace MosaicManagerServer
             IsRunning = true;
             while (IsRunning && generation == Generation)
             {
-                Boolean man = false;
-                (bool Val, FileToProcess toPro) = Watcher.TellsIfThereIsAFile();
-                man = Val;
-                if (!man)
+                (bool thereIsAFile, FileToProcess fileToProcess) = Watcher.TellsIfThereIsAFile();
+                if (!thereIsAFile)
                 {
                     Task.Delay(1000).Wait();
                 }
                 else
                 {
-                    Watcher.processingFile(toPro);
+                    Watcher.processingFile(fileToProcess);
                 }
             }
         }

@@ -124,9 +124,8 @@ namespace MosaicManagerServer
                     }
                     folder.Overlay = new MagickImage(SendResponse.TheEvent.Overlay);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string error = ex.Message;
                 }
             }
             else if (!File.Exists(System.IO.Path.Combine(SendResponse.AppLocalFolderPath, SendResponse.TheEvent.Name + "_Completed.txt")))
@@ -182,9 +181,8 @@ namespace MosaicManagerServer
         {
             int[,] tmp = new int[newCoNum, newRoNum];
             int ro = Crops.GetLength(1);
-            int newRo = newRoNum;
             for (int i = Crops.GetUpperBound(0); i >= 0; i--)
-                Array.Copy(Crops, i * ro, tmp, i * newRo, ro);
+                Array.Copy(Crops, i * ro, tmp, i * newRoNum, ro);
             Crops = tmp;
         }
         private void scrutinizeDirectoryToSetCrops()
@@ -804,9 +802,8 @@ namespace MosaicManagerServer
                     picture.CopyTo(path);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string error = e.Message;
             }
         }
 
