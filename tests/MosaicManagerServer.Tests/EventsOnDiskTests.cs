@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>Jobs 1 and 2: session settings; create, verify, recover and delete an event on disk.</summary>
+    /// <summary>Session settings; create, verify, recover and delete an event on disk.</summary>
     [Collection("server")]
     public class EventsOnDiskTests : IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>The downloader, file getters, image information and file serving (jobs 15 to 18), through the running server.</summary>
+    /// <summary>The downloader, file getters, image information and file serving, through the running server.</summary>
     [Collection("server")]
     public class FilesAndImagesTests : IDisposable
     {

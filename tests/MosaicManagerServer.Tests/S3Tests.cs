@@ -69,7 +69,7 @@ namespace MosaicManagerServer.Tests
         }
     }
 
-    /// <summary>Jobs 9 and 10: S3 upload and deletion, update check, viewer data naming the uploaded keys.</summary>
+    /// <summary>S3 upload and deletion, update check, viewer data naming the uploaded keys.</summary>
     [Collection("server")]
     public class S3Tests : IDisposable, IClassFixture<S3rverFixture>
     {

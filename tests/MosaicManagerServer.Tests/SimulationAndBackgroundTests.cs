@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>Simulations, previews and digital backgrounds (jobs 6 and 7), through the running server.</summary>
+    /// <summary>Simulations, previews and digital backgrounds, through the running server.</summary>
     [Collection("server")]
     public class SimulationAndBackgroundTests : IDisposable
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>Job 8: social (long-run) events. Demo mode stays on; s3rver stands in for S3 (sendJson/ and the individual files).</summary>
+    /// <summary>Social (long-run) events. Demo mode stays on; s3rver stands in for S3 (sendJson/ and the individual files).</summary>
     [Collection("server")]
     public class SocialEventTests : IDisposable, IClassFixture<S3rverFixture>
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MosaicManagerServer.Tests
 {
-    /// <summary>Issue 4: photos dropped in a watched event folder become tiles; ignored cells; deleting tiles. Demo mode stays on.</summary>
+    /// <summary>Photos dropped in a watched event folder become tiles; ignored cells; deleting tiles. Demo mode stays on.</summary>
     [Collection("server")]
     public class TilesTests : IDisposable
     {
