@@ -1456,7 +1456,7 @@ namespace MosaicManagerServer
                 var tempString = WebUtility.UrlDecode(param[1]);
 
 
-                var toSend = tempString.Split(';');
+                var ignoredTiles = tempString.Split(';');
 
                 if (Directory.Exists(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory)))
                 {
@@ -1466,7 +1466,7 @@ namespace MosaicManagerServer
                 {
                     Directory.CreateDirectory(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory));
                 }
-                foreach (var tile in toSend)
+                foreach (var tile in ignoredTiles)
                 {
                     if (!tile.Equals(string.Empty))
                         File.WriteAllText(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory, tile + ".txt"), string.Empty);
@@ -1604,14 +1604,14 @@ namespace MosaicManagerServer
                     back = "xc:#000000";
                 }
 
-                var res2 = new MagickReadSettings
+                var readSettings = new MagickReadSettings
                 {
                     Width = (uint)dashboardWidth,
                     Height = (uint)dashboardHeight,
                     Density = new ImageMagick.Density(72)
                 };
 
-                using (MagickImage image = new MagickImage(back, res2))
+                using (MagickImage image = new MagickImage(back, readSettings))
                 {
                     try
                     {
