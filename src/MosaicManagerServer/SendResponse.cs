@@ -1453,10 +1453,7 @@ namespace MosaicManagerServer
                 TheEvent = MosaicEvent.FromJSONString(WebUtility.UrlDecode(param[0]));
 
 
-                var tempString = WebUtility.UrlDecode(param[1]);
-
-
-                var ignoredTiles = tempString.Split(';');
+                var ignoredTiles = WebUtility.UrlDecode(param[1]).Split(';');
 
                 if (Directory.Exists(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory)))
                 {
