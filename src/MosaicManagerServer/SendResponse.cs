@@ -1643,7 +1643,7 @@ namespace MosaicManagerServer
 
 
                         //draw columns and rows numbers
-                        var fontsize = new DrawableFontPointSize((int)(height * 170 / 1200));
+                        var fontsize = new DrawableFontPointSize(height * 170 / 1200);
                         if (isWhite)
                         {
                             textColor = new MagickColor("#CCCCCBAF");
