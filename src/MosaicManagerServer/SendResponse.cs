@@ -1453,10 +1453,7 @@ namespace MosaicManagerServer
                 TheEvent = MosaicEvent.FromJSONString(WebUtility.UrlDecode(param[0]));
 
 
-                var tempString = WebUtility.UrlDecode(param[1]);
-
-
-                var toSend = tempString.Split(';');
+                var ignoredTiles = WebUtility.UrlDecode(param[1]).Split(';');
 
                 if (Directory.Exists(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory)))
                 {
@@ -1466,7 +1463,7 @@ namespace MosaicManagerServer
                 {
                     Directory.CreateDirectory(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory));
                 }
-                foreach (var tile in toSend)
+                foreach (var tile in ignoredTiles)
                 {
                     if (!tile.Equals(string.Empty))
                         File.WriteAllText(Path.Combine(TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory, tile + ".txt"), string.Empty);
@@ -1604,14 +1601,14 @@ namespace MosaicManagerServer
                     back = "xc:#000000";
                 }
 
-                var res2 = new MagickReadSettings
+                var readSettings = new MagickReadSettings
                 {
                     Width = (uint)dashboardWidth,
                     Height = (uint)dashboardHeight,
                     Density = new ImageMagick.Density(72)
                 };
 
-                using (MagickImage image = new MagickImage(back, res2))
+                using (MagickImage image = new MagickImage(back, readSettings))
                 {
                     try
                     {
@@ -1646,7 +1643,7 @@ namespace MosaicManagerServer
 
 
                         //draw columns and rows numbers
-                        var fontsize = new DrawableFontPointSize((int)(height * 170 / 1200));
+                        var fontsize = new DrawableFontPointSize(height * 170 / 1200);
                         if (isWhite)
                         {
                             textColor = new MagickColor("#CCCCCBAF");
