@@ -159,30 +159,23 @@ namespace MosaicManagerServer
         {
             if(SendResponse.TileOptions != null)
             {
-                string p = SendResponse.TileOptions.Localization;
-                switch (p)
+                switch (SendResponse.TileOptions.Localization)
                 {
                     case "TopLeft":
-                        MagickGeometry geometry = new MagickGeometry(10, 10, size.Width, size.Height);
-                        return geometry;
+                        return new MagickGeometry(10, 10, size.Width, size.Height);
                     case "TopRight":
-                        MagickGeometry geometry1 = new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, 10, size.Width, size.Height);
-                        return geometry1;
+                        return new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, 10, size.Width, size.Height);
                     case "BottomRight":
-                        MagickGeometry geometry2 = new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
-                        return geometry2;
+                        return new MagickGeometry((int)(imageOnWhichWeWrite.Width - size.Width) - 10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
                     case "BottomLeft":
-                        MagickGeometry geometry3 = new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
-                        return geometry3;
+                        return new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
                 }
             }
-            MagickGeometry geometry_ = new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
-            return geometry_;
+            return new MagickGeometry(10, (int)(imageOnWhichWeWrite.Height - size.Height) - 10, size.Width, size.Height);
         }
         public static MagickGeometry getMiddleContainer(MagickImage imageOnWhichWeWrite, MagickGeometry size)
         { 
-             MagickGeometry geometry2 = new MagickGeometry((int)((imageOnWhichWeWrite.Width - size.Width) / 2.0), (int)((imageOnWhichWeWrite.Height - size.Height) / 2.0), size.Width, size.Height);
-             return geometry2;
+             return new MagickGeometry((int)((imageOnWhichWeWrite.Width - size.Width) / 2.0), (int)((imageOnWhichWeWrite.Height - size.Height) / 2.0), size.Width, size.Height);
          }
         #endregion
 
