@@ -391,8 +391,8 @@ namespace MosaicManagerServer
         public static void createCorrectTileForBackground(int pieceWidth, int pieceHeight, ref MagickImage ImageToBeTreated, int row, int column, int BackgroundWidth, int BackgroundHeight, ref MagickImage res)
         {
             ImageToBeTreated = FilteredImage.ResizeImage(ImageToBeTreated, pieceWidth, pieceHeight);
-            MagickImage background = FilteredImage.ResizeImage(new MagickImage(ImageProcessing.Watcher.Overlay), BackgroundWidth, BackgroundHeight);
-            MagickImage CroppedOverlay = ImageProcessing.extractPart(background, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
+            MagickImage overlay = FilteredImage.ResizeImage(new MagickImage(ImageProcessing.Watcher.Overlay), BackgroundWidth, BackgroundHeight);
+            MagickImage CroppedOverlay = ImageProcessing.extractPart(overlay, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
             MagickImage temp = new MagickImage(ImageToBeTreated);
             MagickImage mask = new MagickImage(ImageToBeTreated);
             MagickImage temporary = new MagickImage(ImageToBeTreated);
