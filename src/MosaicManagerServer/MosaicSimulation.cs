@@ -375,12 +375,12 @@ namespace MosaicManagerServer
 
             MagickImage CopyPhoto = new MagickImage(ImageToBeTreated);
 
-            MagickImage InversedPhoto = new MagickImage(ImageToBeTreated);
+            MagickImage mask = new MagickImage(ImageToBeTreated);
             MagickImage Photo = new MagickImage(ImageToBeTreated);
 
-            InversedPhoto.Composite(OverlayCopy, CompositeOperator.HardLight);
+            mask.Composite(OverlayCopy, CompositeOperator.HardLight);
 
-            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, InversedPhoto, Parameter1);
+            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, mask, Parameter1);
             return FilteredImage.superposeMasqueTransparentPNGAvecTransparence(Photo, OverlayCopy, CopyPhoto, Parameter2);
         }
 
@@ -419,10 +419,10 @@ namespace MosaicManagerServer
         /// <param name="pieceHeight">La hauteur de la tuile.</param>
         private void addJustOneTile(string tilePath, int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(tilePath);
-            PhotoPath = FilteredImage.ResizeImage(PhotoPath, pieceWidth, pieceHeight);
-            addAPiece(PhotoPath, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
-            PhotoPath.Dispose();
+            MagickImage tile = new MagickImage(tilePath);
+            tile = FilteredImage.ResizeImage(tile, pieceWidth, pieceHeight);
+            addAPiece(tile, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
+            tile.Dispose();
         }
 
         /// <summary>
@@ -435,28 +435,28 @@ namespace MosaicManagerServer
         /// <param name="pieceHeight">La hauteur de la tuile.</param>
         private void createAndAddOneTile(string tilePath, int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(tilePath);
-            PhotoPath = FilteredImage.ResizeImage(PhotoPath, pieceWidth, pieceHeight);
+            MagickImage tile = new MagickImage(tilePath);
+            tile = FilteredImage.ResizeImage(tile, pieceWidth, pieceHeight);
 
             MagickImage OverlayCopy = extractPart(column * pieceWidth, row * pieceHeight,
                 pieceWidth, pieceHeight);
 
-            MagickImage CopyPhoto = new MagickImage(PhotoPath);
+            MagickImage CopyPhoto = new MagickImage(tile);
 
-            MagickImage InversedPhoto = new MagickImage(PhotoPath);
-            MagickImage Photo = new MagickImage(PhotoPath);
+            MagickImage mask = new MagickImage(tile);
+            MagickImage Photo = new MagickImage(tile);
 
-            InversedPhoto.Composite(OverlayCopy, CompositeOperator.HardLight);
+            mask.Composite(OverlayCopy, CompositeOperator.HardLight);
 
-            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, InversedPhoto, Parameter1);
+            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, mask, Parameter1);
             OverlayCopy = FilteredImage.superposeMasqueTransparentPNGAvecTransparence(Photo, OverlayCopy, CopyPhoto, Parameter2);
 
             addAPiece(OverlayCopy, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
 
             OverlayCopy.Dispose();
-            PhotoPath.Dispose();
+            tile.Dispose();
             CopyPhoto.Dispose();
-            InversedPhoto.Dispose();
+            mask.Dispose();
             Photo.Dispose();
         }
 
@@ -469,10 +469,10 @@ namespace MosaicManagerServer
         /// <param name="pieceHeight">La hauteur de la tuile.</param>
         private void createAndAddOneIgnoredTile(int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
-            addAPiece(PhotoPath, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
+            MagickImage blackTile = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
+            addAPiece(blackTile, column * pieceWidth, row * pieceHeight, pieceWidth, pieceHeight);
 
-            PhotoPath.Dispose();
+            blackTile.Dispose();
         }
 
         /// <summary>
