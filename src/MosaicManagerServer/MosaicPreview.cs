@@ -208,36 +208,36 @@ namespace MosaicManagerServer
         /// <summary>
         /// Méthode qui crée un carrelage et l'ajoute au fond.
         /// </summary>
-        /// <param name="White">Le fond.</param>
+        /// <param name="background">Le fond.</param>
         /// <param name="tilePath">Le chemin d'accès à la tuile en cours.</param>
         /// <param name="row">Le numéro de ligne en cours.</param>
         /// <param name="column">Le numéro de colonne en cours.</param>
         /// <param name="pieceWidth">La largeur de la pièce en cours.</param>
         /// <param name="pieceHeight">La hauteur de la pièce en cours.</param>
-        private void createAndAddOneTile(ref MagickImage White, string tilePath, int row, int column, int pieceWidth, int pieceHeight)
+        private void createAndAddOneTile(ref MagickImage background, string tilePath, int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(tilePath);
-            PhotoPath = FilteredImage.ResizeImage(PhotoPath, pieceWidth, pieceHeight);
+            MagickImage tile = new MagickImage(tilePath);
+            tile = FilteredImage.ResizeImage(tile, pieceWidth, pieceHeight);
 
-            White.Composite(PhotoPath, column * pieceWidth, row * pieceHeight, CompositeOperator.Replace);
+            background.Composite(tile, column * pieceWidth, row * pieceHeight, CompositeOperator.Replace);
 
-            PhotoPath.Dispose();
+            tile.Dispose();
         }
 
         /// <summary>
         /// Méthode qui crée un carrelage ignoré et l'ajoute au fond.
         /// </summary>
-        /// <param name="White">Le fond.</param>
+        /// <param name="background">Le fond.</param>
         /// <param name="row">Le numéro de ligne en cours.</param>
         /// <param name="column">Le numéro de colonne en cours.</param>
         /// <param name="pieceWidth">La largeur de la pièce en cours.</param>
         /// <param name="pieceHeight">La hauteur de la pièce en cours.</param>
-        private void createAndAddOneIgnoredTile(ref MagickImage White, int row, int column, int pieceWidth, int pieceHeight)
+        private void createAndAddOneIgnoredTile(ref MagickImage background, int row, int column, int pieceWidth, int pieceHeight)
         {
-            MagickImage PhotoPath = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
-            White.Composite(PhotoPath, column * pieceWidth, row * pieceHeight, CompositeOperator.Replace);
+            MagickImage blackTile = new MagickImage(MagickColors.Black, (uint)pieceWidth, (uint)pieceHeight);
+            background.Composite(blackTile, column * pieceWidth, row * pieceHeight, CompositeOperator.Replace);
 
-            PhotoPath.Dispose();
+            blackTile.Dispose();
         }
 
         /// <summary>
@@ -247,13 +247,13 @@ namespace MosaicManagerServer
         {
             try
             {
-                MagickImage WhiteBase = new MagickImage(Path.Combine(Folder, Overlay));
+                MagickImage miniOverlay = new MagickImage(Path.Combine(Folder, Overlay));
 
-                int BackgroundWidth = (int)WhiteBase.Width;
-                int BackgroundHeight = (int)WhiteBase.Height;
-                WhiteBase.Dispose();
+                int BackgroundWidth = (int)miniOverlay.Width;
+                int BackgroundHeight = (int)miniOverlay.Height;
+                miniOverlay.Dispose();
 
-                MagickImage White = new MagickImage(MagickColors.Black, (uint)BackgroundWidth, (uint)BackgroundHeight);
+                MagickImage background = new MagickImage(MagickColors.Black, (uint)BackgroundWidth, (uint)BackgroundHeight);
 
                 int pieceWidth = BackgroundWidth / Columns;
                 int pieceHeight = BackgroundHeight / Rows;
@@ -275,11 +275,11 @@ namespace MosaicManagerServer
                             if (File.Exists(Path.Combine(Constants.mosaicDirectory, EventName, Constants.tilesDirectory, Constants.ignoredDirectory,
                                 $"C{column + 1}R{row + 1}.txt")))
                             {
-                                createAndAddOneIgnoredTile(ref White, row, column, pieceWidth, pieceHeight);
+                                createAndAddOneIgnoredTile(ref background, row, column, pieceWidth, pieceHeight);
                             }
                             else
                             {
-                                createAndAddOneTile(ref White, f.FullName, row, column, pieceWidth, pieceHeight);
+                                createAndAddOneTile(ref background, f.FullName, row, column, pieceWidth, pieceHeight);
                             }
                             plusOneRowColumn(ref row, ref column);
                             if (row >= Rows)
@@ -290,8 +290,8 @@ namespace MosaicManagerServer
                     }
                 }
 
-                White.Write(Path.Combine(Folder, Pictures));
-                White.Dispose();
+                background.Write(Path.Combine(Folder, Pictures));
+                background.Dispose();
             }
             catch (Exception)
             {
@@ -306,18 +306,18 @@ namespace MosaicManagerServer
         {
             MagickImage OverlayImage = new MagickImage(Path.Combine(Folder, Overlay));
             MagickImage Photo = new MagickImage(Path.Combine(Folder, Pictures));
-            MagickImage InversedPhoto = new MagickImage(Photo);
+            MagickImage mask = new MagickImage(Photo);
             MagickImage CopyPhoto = new MagickImage(Photo);
 
-            InversedPhoto.Composite(OverlayImage, CompositeOperator.HardLight);
+            mask.Composite(OverlayImage, CompositeOperator.HardLight);
 
-            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, InversedPhoto, Parameter1);
+            Photo = FilteredImage.superposeMasqueTransparentPNGSansTransparence(Photo, mask, Parameter1);
             OverlayImage = FilteredImage.superposeMasqueTransparentPNGAvecTransparence(Photo, OverlayImage, CopyPhoto, Parameter2);
 
             var bytes = OverlayImage.ToByteArray(MagickFormat.Jpeg);
             OverlayImage.Dispose();
             Photo.Dispose();
-            InversedPhoto.Dispose();
+            mask.Dispose();
             CopyPhoto.Dispose();
             return bytes;
         }
