@@ -252,8 +252,7 @@ namespace MosaicManagerServer
                     }
                 }
 
-                string WhereToSaveIgnoredTile = string.Empty;
-                WhereToSaveIgnoredTile = Path.Combine(SendResponse.TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory);
+                string WhereToSaveIgnoredTile = Path.Combine(SendResponse.TheEvent.WhereToSaveMosaic, Constants.ignoredDirectory);
 
                 if (Directory.Exists(WhereToSaveIgnoredTile))
                 {
