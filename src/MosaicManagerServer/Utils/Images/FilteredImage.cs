@@ -1413,10 +1413,10 @@ namespace MosaicManagerServer
 
                 for (int x = 0; x < bytes.Length; x += 4)
                 {
-                    byte r = 0;
+                    byte b = 0;
                     if (bytes2[x] != 0)
                     {
-                        r = (byte)Math.Min(255, Math.Max(0, 255 - ((255 - bytes[x]) * 255) / bytes2[x]));
+                        b = (byte)Math.Min(255, Math.Max(0, 255 - ((255 - bytes[x]) * 255) / bytes2[x]));
                     }
 
                     byte g = 0;
@@ -1425,14 +1425,14 @@ namespace MosaicManagerServer
                         g = (byte)Math.Min(255, Math.Max(0, 255 - ((255 - bytes[x + 1]) * 255) / bytes2[x + 1]));
                     }
 
-                    byte b = 0;
+                    byte r = 0;
                     if (bytes2[x + 2] != 0)
                     {
-                        b = (byte)Math.Min(255, Math.Max(0, 255 - ((255 - bytes[x + 2]) * 255) / bytes2[x + 2]));
+                        r = (byte)Math.Min(255, Math.Max(0, 255 - ((255 - bytes[x + 2]) * 255) / bytes2[x + 2]));
                     }
-                    bytes[x] = r;
+                    bytes[x] = b;
                     bytes[x + 1] = g;
-                    bytes[x + 2] = b;
+                    bytes[x + 2] = r;
 
                 }
 
@@ -2097,17 +2097,17 @@ namespace MosaicManagerServer
                 double maskAlpha = (double)(bytes2[x + 3]);
                 double inverseMaskAlpha = 255.0 - maskAlpha;
 
-                byte newR = (byte)(((bytes2[x] * rCoeff) + bytes[x] * rInvCoeff) / 255.0);
-                byte newRTrame = bytes3[x];
-                bytes[x] = (byte)((newR * maskAlpha + newRTrame * inverseMaskAlpha) / 255.0);
+                byte newB = (byte)(((bytes2[x] * rCoeff) + bytes[x] * rInvCoeff) / 255.0);
+                byte newBTrame = bytes3[x];
+                bytes[x] = (byte)((newB * maskAlpha + newBTrame * inverseMaskAlpha) / 255.0);
 
                 byte newG = (byte)(((bytes2[x + 1] * rCoeff) + bytes[x + 1] * rInvCoeff) / 255.0);
                 byte newGTrame = bytes3[x + 1];
                 bytes[x + 1] = (byte)((newG * maskAlpha + newGTrame * inverseMaskAlpha) / 255.0);
 
-                byte newB = (byte)(((bytes2[x + 2] * rCoeff) + bytes[x + 2] * rInvCoeff) / 255.0);
-                byte newBTrame = bytes3[x + 2];
-                bytes[x + 2] = (byte)((newB * maskAlpha + newBTrame * inverseMaskAlpha) / 255.0);
+                byte newR = (byte)(((bytes2[x + 2] * rCoeff) + bytes[x + 2] * rInvCoeff) / 255.0);
+                byte newRTrame = bytes3[x + 2];
+                bytes[x + 2] = (byte)((newR * maskAlpha + newRTrame * inverseMaskAlpha) / 255.0);
 
             }
 
