@@ -180,9 +180,9 @@ namespace MosaicManagerServer
                         }
                     }
                 }
-                var buffer2 = Encoding.UTF8.GetBytes(res);
-                reponse.ContentLength64 = buffer2.Length;
-                reponse.OutputStream.Write(buffer2, 0, buffer2.Length);
+                var buffer = Encoding.UTF8.GetBytes(res);
+                reponse.ContentLength64 = buffer.Length;
+                reponse.OutputStream.Write(buffer, 0, buffer.Length);
             }
             else if (s[1].Equals(stopWatching))
             {
