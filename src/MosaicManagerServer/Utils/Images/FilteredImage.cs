@@ -12,11 +12,11 @@ namespace MosaicManagerServer
         {
             if (b <= 0)
             {
-                return (byte)0;
+                return 0;
             }
             if (b >= 255)
             {
-                return (byte)255;
+                return 255;
             }
             return b;
         }
@@ -28,7 +28,7 @@ namespace MosaicManagerServer
                 return (byte)(d + d2 - 255);
             }
             else
-                return (byte)0;
+                return 0;
         }
 
         public static byte oneColorColorDodge(byte d, byte d2)
@@ -2094,7 +2094,7 @@ namespace MosaicManagerServer
                 double rCoeff = coeff;// we could use a different coeef for each chanel but for those purpose we wont
                 double rInvCoeff = 255.0 - rCoeff;
 
-                double maskAlpha = (double)(bytes2[x + 3]);
+                double maskAlpha = bytes2[x + 3];
                 double inverseMaskAlpha = 255.0 - maskAlpha;
 
                 byte newB = (byte)(((bytes2[x] * rCoeff) + bytes[x] * rInvCoeff) / 255.0);
@@ -2197,11 +2197,11 @@ namespace MosaicManagerServer
                         bytes[x] = (byte)(255.0 - (255.0 - 2 * (bytes2[x] - 128.0)) * (255.0 - bytes[x]) / 255.0);
                     }
 
-                    double myOpacityLevel = (double)(pp1) * 255.0 / 100.0;
+                    double myOpacityLevel = pp1 * 255.0 / 100.0;
                     double othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x] = (byte)((((bytes[x] * othOpacityLevel) + (bytesTemp[x] * myOpacityLevel)) / 255.0));
 
-                    myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
+                    myOpacityLevel = pp2 * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x] = (byte)((((bytes[x] * othOpacityLevel) + (bytes2[x] * myOpacityLevel)) / 255.0));
 
@@ -2217,11 +2217,11 @@ namespace MosaicManagerServer
                     {
                         bytes[x + 1] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 1] - 128.0)) * (255.0 - bytes[x + 1]) / 255.0);
                     }
-                    myOpacityLevel = (double)(pp1) * 255.0 / 100.0;
+                    myOpacityLevel = pp1 * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x + 1] = (byte)((((bytes[x + 1] * othOpacityLevel) + (bytesTemp[x + 1] * myOpacityLevel)) / 255.0));
 
-                    myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
+                    myOpacityLevel = pp2 * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x + 1] = (byte)((((bytes[x + 1] * othOpacityLevel) + (bytes2[x + 1] * myOpacityLevel)) / 255.0));
 
@@ -2237,11 +2237,11 @@ namespace MosaicManagerServer
                     {
                         bytes[x + 2] = (byte)(255.0 - (255.0 - 2 * (bytes2[x + 2] - 128.0)) * (255.0 - bytes[x + 2]) / 255.0);
                     }
-                    myOpacityLevel = (double)(pp1) * 255.0 / 100.0;
+                    myOpacityLevel = pp1 * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x + 2] = (byte)((((bytes[x + 2] * othOpacityLevel) + (bytesTemp[x + 2] * myOpacityLevel)) / 255.0));
 
-                    myOpacityLevel = (double)(pp2) * 255.0 / 100.0;
+                    myOpacityLevel = pp2 * 255.0 / 100.0;
                     othOpacityLevel = 255.0 - myOpacityLevel;
                     bytes[x + 2] = (byte)((((bytes[x + 2] * othOpacityLevel) + (bytes2[x + 2] * myOpacityLevel)) / 255.0));
                 }
