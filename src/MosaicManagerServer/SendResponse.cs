@@ -2053,10 +2053,9 @@ namespace MosaicManagerServer
             if (param.Length == 1)
             {
                 var path = WebUtility.UrlDecode(param[0]);
-                var cmyk = false;
                 MagickImage image = new MagickImage(path);
 
-                cmyk = MosaicManagerServer.SendResponse.IsCmyk(image);
+                var cmyk = IsCmyk(image);
 
                 image.Dispose();
                 if (cmyk)
